@@ -1,4 +1,4 @@
-using Resources;
+using App.Resources;
 using System;
 using System.Linq;
 

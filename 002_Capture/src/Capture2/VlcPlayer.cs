@@ -1,5 +1,5 @@
 using LibVLCSharp.Shared;
-using Licensing;
+using Resources = App.Resources;
 
 namespace Capture2;
 

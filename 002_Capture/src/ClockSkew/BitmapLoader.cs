@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
+using Resources = App.Resources;
 
 namespace ClockSkew;
 

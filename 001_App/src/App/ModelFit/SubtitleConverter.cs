@@ -1,5 +1,6 @@
 namespace App.ModelFit;
 
+using App.Meetings;
 using System.Globalization;
 using System.Linq;
 using System.Net;

@@ -1,0 +1,5 @@
+namespace ResourceRoot
+{
+    // The same hidden table as App.Strings.StringTable, reached under another name.
+    internal class StringTable : App.Strings.StringTable { }
+}
