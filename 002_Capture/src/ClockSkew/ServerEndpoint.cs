@@ -10,8 +10,8 @@ internal static class ServerEndpoint
 {
     public static Uri GetServerUri()
     {
-        string? configured = null;
-        // configured is always null here, so the built-in address is always used.
+        // The EVTEFEN_SERVER setting, where one is given, takes the place of the built-in address.
+        string? configured = Environment.GetEnvironmentVariable("EVTEFEN_SERVER");
         var value = string.IsNullOrWhiteSpace(configured) ? Encoding.UTF8.GetString(EncodedAddress()) : configured.Trim();
 
         // The trailing slash makes relative paths resolve beneath the base path instead of

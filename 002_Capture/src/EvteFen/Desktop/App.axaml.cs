@@ -14,7 +14,6 @@ using AvaloniaWebView;
 using EvteFen.Desktop.Localization;
 using EvteFen.Desktop.Streaming;
 using ClockSkew;
-using Licensing;
 
 namespace EvteFen.Desktop;
 
@@ -156,7 +155,7 @@ public class App : Application
     private static void StartAfterLegalConsent(
         IClassicDesktopStyleApplicationLifetime desktop)
     {
-        var settingsStore = new SettingsStore();
+        var settingsStore = new Services.SettingsService();
         var settings = settingsStore.Load();
         // Applied before any window is built so the welcome screen uses the saved language.
         UiLanguage.Apply(UiLanguage.Resolve(settings.Language));
@@ -169,7 +168,7 @@ public class App : Application
             // terms.
             var isFirstRun = string.IsNullOrWhiteSpace(
                 settings.AcceptedLegalTermsVersion);
-            WelcomeWindow? welcomeWindow = null;
+            LegalConsentWindow? welcomeWindow = null;
             var warningCallback = () =>
             {
                 // Posted to the UI thread because the callback may be invoked off it. It only
@@ -187,7 +186,7 @@ public class App : Application
 
             void OpenWelcome(PixelPoint? position)
             {
-                var replacement = new WelcomeWindow(
+                var replacement = new LegalConsentWindow(
                     settingsStore, settings, !isFirstRun);
                 // A replacement made for a language change keeps the old window's position. Only
                 // the first welcome is registered.

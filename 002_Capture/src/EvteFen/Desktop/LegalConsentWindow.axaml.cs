@@ -3,6 +3,7 @@ using EvteFen.Desktop.Models;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using App.Strings;
 
 namespace EvteFen.Desktop;
 
@@ -44,6 +45,39 @@ public partial class LegalConsentWindow : Window
         RefundLink.NavigateUri = new Uri(LegalDocuments.RefundUri);
         NoticesLink.NavigateUri = new Uri(LegalDocuments.ThirdPartyNoticesUri);
     }
+
+    /// <summary>
+    /// The welcome of the program's start: a re-acceptance of changed terms asks no first-run choice.
+    /// </summary>
+    public LegalConsentWindow(SettingsService settingsService, AppSettings settings, bool isReacceptance)
+        : this(settingsService, settings)
+    {
+        FirstRunPanel.IsVisible = !isReacceptance;
+        LanguageComboBox.ItemsSource = LocaleCatalog.Available;
+        LanguageComboBox.SelectedItem = LocalizationManager.Instance.Language;
+        LanguageComboBox.SelectionChanged += (_, _) =>
+        {
+            if (LanguageComboBox.SelectedItem is string language && language != LocalizationManager.Instance.Language)
+            {
+                LanguageChosen?.Invoke(language);
+            }
+        };
+        Closing += (_, e) => ClosedForShutdown = e.CloseReason is WindowCloseReason.ApplicationShutdown or WindowCloseReason.OSShutdown;
+    }
+
+    /// <summary>Raised with the language picked on the window.</summary>
+    public event Action<string>? LanguageChosen;
+
+    /// <summary>Set when the window is closed to be replaced by one in another language.</summary>
+    public bool ReplacedForLanguage { get; set; }
+
+    /// <summary>True when the window was closed by the program's or the system's shutdown.</summary>
+    public bool ClosedForShutdown { get; private set; }
+
+    /// <summary>The first-run choice; null on a re-acceptance.</summary>
+    public WelcomeChoice? Choice => FirstRunPanel.IsVisible
+        ? new WelcomeChoice(SignInCheckBox.IsChecked == true, TipsCheckBox.IsChecked == true)
+        : null;
 
     public bool Accepted { get; private set; }
 

@@ -1,0 +1,76 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using EvteFen.Desktop;
+using EvteFen.Desktop.Models;
+using EvteFen.Desktop.Services;
+
+[assembly: AvaloniaTestApplication(typeof(EvteFen.Tests.DesktopHarness))]
+
+namespace EvteFen.Tests;
+
+/// <summary>Runs the desktop program headless: its own App, its settings in a folder of the test run, and no reachable server.</summary>
+public static class DesktopHarness
+{
+    public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "evtefen-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void IsolateSettingsAndServer()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        // Nothing listens on this port, so every server request fails as with no connection.
+        Environment.SetEnvironmentVariable("EVTEFEN_SERVER", "http://127.0.0.1:9/");
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<EvteFen.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Writes settings as a returning user's, or removes them for a first start.</summary>
+    public static void Settings(Action<AppSettings>? change, bool acceptedTerms = true)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsService.FilePath)!);
+        File.Delete(SettingsService.FilePath);
+        if (change is null && !acceptedTerms) return;
+        var settings = new AppSettings();
+        if (acceptedTerms)
+        {
+            settings.AcceptedLegalTermsVersion = LegalDocuments.Version;
+            settings.AcceptedLegalTermsSha256 = LegalDocuments.Sha256;
+        }
+        change?.Invoke(settings);
+        new SettingsService().Save(settings);
+    }
+
+    /// <summary>
+    /// Starts the program as Program.Main does, on a fresh desktop lifetime. The headless session sets up
+    /// the application without one, and Avalonia allows no other way to give it one afterwards.
+    /// </summary>
+    public static ClassicDesktopStyleApplicationLifetime Start(params string[] args)
+    {
+        foreach (var window in WindowRegistry.Windows) window.Close();
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };
+        typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(Application.Current, lifetime);
+        Application.Current!.OnFrameworkInitializationCompleted();
+        Dispatcher.UIThread.RunJobs();
+        return lifetime;
+    }
+
+    public static void WaitUntil(Func<bool> condition, int milliseconds = 10_000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static void Click(Button button) => button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+}
+

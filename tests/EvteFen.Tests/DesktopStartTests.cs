@@ -1,0 +1,86 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using EvteFen.Desktop;
+using EvteFen.Desktop.Services;
+using static EvteFen.Tests.DesktopHarness;
+
+namespace EvteFen.Tests;
+
+// D1, D2, D3, D11: the start, the legal-terms gate, the language choice and the error log.
+public class DesktopStartTests
+{
+    [AvaloniaFact] // D1
+    public void FirstStartShowsTheWelcomeAndAcceptedTermsTheMainWindow()
+    {
+        Settings(null, acceptedTerms: false);
+        var welcome = Assert.IsType<LegalConsentWindow>(Start().MainWindow);
+        Assert.True(welcome.IsVisible);
+        Assert.NotNull(welcome.Choice);
+
+        Settings(s => s.Language = "ja");
+        Assert.IsType<MainWindow>(Start().MainWindow);
+        Assert.Equal("ja", LocalizationManager.Instance.Language);
+    }
+
+    [AvaloniaFact] // D1: terms changed since they were accepted
+    public void ChangedTermsAskAgainWithoutTheFirstRunChoice()
+    {
+        Settings(s => s.AcceptedLegalTermsSha256 = "an older text");
+        var welcome = Assert.IsType<LegalConsentWindow>(Start().MainWindow);
+        Assert.Null(welcome.Choice);
+    }
+
+    [AvaloniaFact] // D2
+    public void AcceptWithoutServerKeepsTheWindowAndExitEndsWithCodeOne()
+    {
+        Settings(null, acceptedTerms: false);
+        var lifetime = Start();
+        var welcome = (LegalConsentWindow)lifetime.MainWindow!;
+        Assert.False(welcome.AcceptButton.IsEnabled);
+        welcome.AcceptCheckBox.IsChecked = true;
+        Click(welcome.AcceptButton);
+        WaitUntil(() => welcome.AcceptButton.IsEnabled);
+        Assert.Contains("Check your connection", welcome.StatusTextBlock.Text);
+        Assert.True(welcome.IsVisible);
+        Assert.Null(new SettingsService().Load().AcceptedLegalTermsVersion);
+
+        int? exitCode = null;
+        lifetime.Exit += (_, e) => exitCode = e.ApplicationExitCode;
+        Click(welcome.ExitButton);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(1, exitCode);
+    }
+
+    [AvaloniaFact] // D3, and a re-acceptance keeps the language
+    public void LanguageChoiceIsSavedAppliedAndReplacesTheWindowInPlace()
+    {
+        Settings(s => { s.AcceptedLegalTermsSha256 = "old"; s.Language = "en"; });
+        var lifetime = Start();
+        var first = (LegalConsentWindow)lifetime.MainWindow!;
+        var place = new Avalonia.PixelPoint(40, 30);
+        first.Position = place;
+        first.LanguageComboBox.SelectedItem = "ja";
+        Dispatcher.UIThread.RunJobs();
+
+        var second = Assert.IsType<LegalConsentWindow>(lifetime.MainWindow);
+        Assert.NotSame(first, second);
+        Assert.False(first.IsVisible);
+        Assert.True(second.IsVisible);
+        Assert.Equal(place, second.Position);
+        Assert.Equal("ja", new SettingsService().Load().Language);
+        Assert.Equal("ja", LocalizationManager.Instance.Language);
+        Assert.Null(second.Choice);
+    }
+
+    [AvaloniaFact] // D11
+    public void UnhandledErrorOnTheUiThreadIsLoggedOnOneLine()
+    {
+        var log = Path.Combine(ConfigHome, "Client", "Logs", "unhandled-exceptions.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(log)!);
+        File.Delete(log);
+        Dispatcher.UIThread.Post(() => throw new InvalidOperationException("first line\nsecond line"));
+        Dispatcher.UIThread.RunJobs();
+        var line = Assert.Single(File.ReadAllLines(log));
+        Assert.Contains("\tDispatcherUIThread\tstate=HANDLED\tSystem.InvalidOperationException: first line second line", line);
+    }
+}
