@@ -26,8 +26,16 @@ public static class DesktopHarness
         Environment.SetEnvironmentVariable("EVTEFEN_SERVER", "http://127.0.0.1:9/");
     }
 
+    /// <summary>Every window the program has open, dialogs too.</summary>
+    public static readonly List<Window> OpenWindows = [];
+
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<EvteFen.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<EvteFen.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(_ =>
+            {
+                Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (window, _) => OpenWindows.Add((Window)window));
+                Window.WindowClosedEvent.AddClassHandler(typeof(Window), (window, _) => OpenWindows.Remove((Window)window));
+            });
 
     /// <summary>Writes settings as a returning user's, or removes them for a first start.</summary>
     public static void Settings(Action<AppSettings>? change, bool acceptedTerms = true)
@@ -49,10 +57,10 @@ public static class DesktopHarness
     /// Starts the program as Program.Main does, on a fresh desktop lifetime. The headless session sets up
     /// the application without one, and Avalonia allows no other way to give it one afterwards.
     /// </summary>
-    public static ClassicDesktopStyleApplicationLifetime Start(params string[] args)
+    public static TestLifetime Start(params string[] args)
     {
-        foreach (var window in WindowRegistry.Windows) window.Close();
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = args };
+        foreach (var window in OpenWindows.ToArray()) window.Close();
+        var lifetime = new TestLifetime { Args = args };
         typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(Application.Current, lifetime);
         Application.Current!.OnFrameworkInitializationCompleted();
@@ -71,6 +79,43 @@ public static class DesktopHarness
         }
     }
 
+    /// <summary>Points the program at a stand-in server on a free port of this machine.</summary>
+    public static StandInServer.StandInServer Server(string? updateInfoPath, string? packagePath, TimeSpan clockShift)
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new StandInServer.StandInServer(port, updateInfoPath, packagePath, clockShift);
+        Environment.SetEnvironmentVariable("EVTEFEN_SERVER", server.Address);
+        return server;
+    }
+
+    /// <summary>Waits for the next prompt that the program shows, and answers it.</summary>
+    public static string Answer(IClassicDesktopStyleApplicationLifetime lifetime, bool yes)
+    {
+        var prompt = Shown<PromptWindow>(lifetime);
+        var title = prompt!.Title!;
+        Click(yes ? prompt.YesButton : prompt.NoButton);
+        Dispatcher.UIThread.RunJobs();
+        return title;
+    }
+
+    public static T Shown<T>(IClassicDesktopStyleApplicationLifetime lifetime) where T : Window
+    {
+        T? window = null;
+        WaitUntil(() => (window = OpenWindows.OfType<T>().FirstOrDefault(w => w.IsVisible)) is not null);
+        return window!;
+    }
+
     public static void Click(Button button) => button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 }
 
+
+/// <summary>The desktop lifetime of the tests: a shutdown is recorded instead of ending the test run's dispatcher.</summary>
+public sealed class TestLifetime : ClassicDesktopStyleApplicationLifetime, IControlledApplicationLifetime
+{
+    public int? ExitCode { get; private set; }
+
+    void IControlledApplicationLifetime.Shutdown(int exitCode) => ExitCode = exitCode;
+}

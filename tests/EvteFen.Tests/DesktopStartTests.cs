@@ -7,6 +7,7 @@ using static EvteFen.Tests.DesktopHarness;
 namespace EvteFen.Tests;
 
 // D1, D2, D3, D11: the start, the legal-terms gate, the language choice and the error log.
+[Collection("Desktop")]
 public class DesktopStartTests
 {
     [AvaloniaFact] // D1
@@ -44,11 +45,9 @@ public class DesktopStartTests
         Assert.True(welcome.IsVisible);
         Assert.Null(new SettingsService().Load().AcceptedLegalTermsVersion);
 
-        int? exitCode = null;
-        lifetime.Exit += (_, e) => exitCode = e.ApplicationExitCode;
         Click(welcome.ExitButton);
         Dispatcher.UIThread.RunJobs();
-        Assert.Equal(1, exitCode);
+        Assert.Equal(1, lifetime.ExitCode);
     }
 
     [AvaloniaFact] // D3, and a re-acceptance keeps the language
