@@ -57,10 +57,12 @@ public static class DesktopHarness
     /// Starts the program as Program.Main does, on a fresh desktop lifetime. The headless session sets up
     /// the application without one, and Avalonia allows no other way to give it one afterwards.
     /// </summary>
+    public static TestLifetime Lifetime { get; private set; } = new();
+
     public static TestLifetime Start(params string[] args)
     {
         foreach (var window in OpenWindows.ToArray()) window.Close();
-        var lifetime = new TestLifetime { Args = args };
+        var lifetime = Lifetime = new TestLifetime { Args = args };
         typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(Application.Current, lifetime);
         Application.Current!.OnFrameworkInitializationCompleted();
