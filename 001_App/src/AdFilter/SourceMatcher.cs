@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using EvteFen.Core.Models;
 using Playlists;
+using PlaylistDescription = Playlists.FolderLoadStats;
 
 namespace AdFilter
 {

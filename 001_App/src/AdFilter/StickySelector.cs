@@ -1,5 +1,7 @@
 using App.ModelFit;
 using App.Strings;
+using ActiveSourceSelection = AdFilter.SourceMatchResult;
+using SourceFamily = AdFilter.CandidateVerdict;
 
 namespace AdFilter;
 

@@ -97,9 +97,9 @@ public static class StreamDetector
             url,
             kind,
             isManifest ? null : contentLength,
-            ContentType: mediaType,
-            LifecycleKind: lifecycle,
-            IsSubtitleOrCaption: isAudio);
+            MediaType: mediaType,
+            Lifecycle: lifecycle,
+            HasSubtitles: isAudio);
         return new StreamDetectionResult(
             true,
             StreamDetectionReasonCodes.DetectedStream,

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using AdFilter;
 using App.Strings;
+using VariantSnapshot = Playlists.StreamPageListing;
 
 namespace Playlists;
 

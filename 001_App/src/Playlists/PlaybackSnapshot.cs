@@ -215,6 +215,10 @@ public sealed record PlaybackSnapshot
             : null;
     }
 
+    /// <summary>Null when value is blank; otherwise value cut to at most maxLength characters.</summary>
+    public static string? LimitLength(string? value, int maxLength) =>
+        string.IsNullOrWhiteSpace(value) ? null : value.Length <= maxLength ? value : value[..maxLength];
+
     /// <summary>Maps a source token or URL to its framing and, for HTTP(S) sources, the normalized URL.</summary>
     private static (Framing Kind, string? SourceUrl) ParseSource(string? value)
     {

@@ -2,6 +2,9 @@ using System.Globalization;
 using AdFilter;
 using App.Strings;
 using Streaming;
+using ChromeMediaReport = Playlists.PlaybackSnapshot;
+using SegmentedLoadActivity = Playlists.LoadTracker;
+using SegmentLoadSpan = Playlists.FolderLoadStats;
 
 namespace Playlists;
 
@@ -250,7 +253,7 @@ public sealed class PlaybackTracker
         {
             // Load ages are relative to the report, so they are turned into absolute times against
             // now. Loads whose prefix does not normalise are dropped.
-            if (SegmentedLoadActivity.NormalizePrefix(load.Prefix) is { } prefix) SegmentLoads.Record(
+            if (SegmentedLoadActivity.GetFolder(load.Prefix) is { } prefix) SegmentLoads.RecordPageLoads(
                 prefix, frameOrigin, load.Ages.Select(age => now - age).ToList(), now);
         }
 
@@ -295,8 +298,8 @@ public sealed class PlaybackTracker
 
     public bool RecordSegmentLoad(string url, DateTimeOffset at, string? frameKey = null)
     {
-        if (SegmentedLoadActivity.NormalizePrefix(url) is not { } prefix) return false;
-        SegmentLoads.Record(prefix, at, frameKey);
+        if (SegmentedLoadActivity.GetFolder(url) is not { } prefix) return false;
+        SegmentLoads.RecordEngineLoad(prefix, at, frameKey);
         return true;
     }
 
@@ -322,7 +325,7 @@ public sealed class PlaybackTracker
         var frameKey = MainFrameKey;
         // The window runs one second past now, so loads stamped a little ahead of this clock still
         // count. A null key on either side matches any source.
-        return SegmentLoads.SpansBetween(
+        return SegmentLoads.QueryStats(
             now - SourceMatcher.SampleWindow, now + TimeSpan.FromSeconds(1), IsAdPhaseNear,
             key => frameKey == null || key == null || IsSameSource(frameKey, key));
     }

@@ -26,7 +26,15 @@ public enum Framing
     Option1 = 1,
     Option2 = 2,
     Option3 = 3,
-    Option4 = 4
+    Option4 = 4,
+
+    // The names PlaybackSnapshot gives the same values: no source, an HTTP(S) address, a blob URL,
+    // a MediaSource stream, and any other source.
+    Unknown2 = Option0,
+    Direct = Option1,
+    Blank = Option2,
+    Inline = Option3,
+    Other = Option4
 }
 
 public enum Preset

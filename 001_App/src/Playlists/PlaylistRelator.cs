@@ -589,7 +589,7 @@ public static class PlaylistRelator
             // Every pair of durations must be close, not just each one to some reference. On
             // agreement the longest duration is used.
             if (Durations.All(Target => Durations.All(other =>
-                DurationMath.AreClose(Target, other, 0.05))))
+                StreamClassification.AreDurationsClose(Target, other, 0.05))))
             {
                 consensusDuration = Durations.Max();
             }

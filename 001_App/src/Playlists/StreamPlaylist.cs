@@ -8,6 +8,8 @@ using AdFilter;
 using App.Strings;
 using Playlists2;
 using Streaming;
+using S = EvteFen.Core.Models.StreamPlaylistVariant;
+using q = Playlists.BoundedText;
 
 namespace Playlists;
 
