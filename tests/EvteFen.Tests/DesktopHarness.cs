@@ -103,10 +103,10 @@ public static class DesktopHarness
         return title;
     }
 
-    public static T Shown<T>(IClassicDesktopStyleApplicationLifetime lifetime) where T : Window
+    public static T Shown<T>(IClassicDesktopStyleApplicationLifetime lifetime, string? title = null) where T : Window
     {
         T? window = null;
-        WaitUntil(() => (window = OpenWindows.OfType<T>().FirstOrDefault(w => w.IsVisible)) is not null);
+        WaitUntil(() => (window = OpenWindows.OfType<T>().FirstOrDefault(w => w.IsVisible && (title is null || w.Title == title))) is not null);
         return window!;
     }
 

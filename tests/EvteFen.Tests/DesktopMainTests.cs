@@ -71,7 +71,7 @@ public class DesktopMainTests
         Shown<PromptWindow>(lifetime);
         File.WriteAllText(package, "#!/bin/sh\ntouch \"$0.bad\"\n");
         Assert.Equal("Update available", Answer(lifetime, yes: true));
-        var refusal = Shown<PromptWindow>(lifetime);
+        var refusal = Shown<PromptWindow>(lifetime, "Update");
         Assert.Contains("SHA-256", refusal.MessageTextBlock.Text);
         Assert.False(main.IsUpdating);
         Assert.False(File.Exists(Path.Combine(ConfigHome, "Client", "Updates", "EvteFen-setup.sh")));
@@ -137,7 +137,7 @@ public class DesktopMainTests
         Settings(s => s.Language = "en");
         var lifetime = Start();
         Menu("About EvteFen");
-        var about = Shown<PromptWindow>(lifetime);
+        var about = Shown<PromptWindow>(lifetime, "About EvteFen");
         Assert.Contains(MainWindow.Version, about.MessageTextBlock.Text);
         Click(about.YesButton);
 

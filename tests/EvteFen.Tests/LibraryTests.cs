@@ -37,6 +37,13 @@ public class LibraryTests
         Assert.True(UrlClassifier.IsKnownHost("www.tiktok.com."));
         Assert.True(UrlClassifier.IsKnownHost("tiktok.example"));
         Assert.False(UrlClassifier.IsKnownHost("example.com"));
+        Assert.Equal(Resolution.Option3, UrlClassifier.ClassifyText("https://www.tiktok.com/clips.twitch.tv/x"));
+        Assert.Equal(Resolution.Option1, UrlClassifier.ClassifyText("https://www.tiktok.com/foryou"));
+        Assert.Equal(Resolution.Option2, UrlClassifier.ClassifyText("https://mirror.example/@someone"));
+        Assert.Equal(Resolution.Option0, UrlClassifier.ClassifyText("ftp://www.tiktok.com/@someone"));
+        Assert.True(RootLinkMatcher.IsRootPage(new Uri("https://discord/someone/")));
+        Assert.False(RootLinkMatcher.IsRootPage(new Uri("https://discord/Search")));
+        Assert.False(RootLinkMatcher.IsRootPage(new Uri("https://discord/")));
     }
 
     [Fact] // L21
