@@ -83,8 +83,7 @@ public sealed class ClipSequence
                 {
                     // The transition is cloned before it is shortened, so the object the join was
                     // created from is left unchanged.
-                    ClipTiming shortened = joins[index]!.Clone();
-                    shortened.Frames = room;
+                    ClipTiming shortened = new(joins[index]!.Kind, room, joins[index]!.Rate);
                     joins[index] = shortened;
                 }
             }
@@ -608,9 +607,7 @@ public sealed class ClipSequence
         // is moved forward by From / Rate seconds.
         if (segment.From != 0 || segment.Frames != Frames[segment.Clip])
         {
-            span = timing.Clone();
-            span.Start = timing.Start + segment.From / Rate;
-            span.Frames = segment.Frames;
+            span = timing with { Start = timing.Start + segment.From / Rate, Frames = segment.Frames };
         }
         else
         {

@@ -4,6 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using App.Strings;
+using PreviewPlan = App.Layout.RenderPlan;
+using Lane = App.Layout.ClipMix;
+using Clip = App.Layout.MediaClip;
 
 namespace App.Layout;
 

@@ -129,3 +129,15 @@ namespace App.Layout
         }
     }
 }
+
+namespace App.Layout
+{
+    /// <summary>A lead-in plan moved along the timeline by <paramref name="Shift"/> seconds.</summary>
+    public sealed record ShiftedPlan(double Shift, double Lead, double SeekLead, bool ThroughPreviewFile);
+
+    /// <summary>What a media probe says of a clip: its containers (comma-separated), start time, picture timing, sound streams and FLAC block size.</summary>
+    public sealed record ClipProbe(string? Container, double StartTime, PictureTimingInfo? Picture, IReadOnlyList<AudioStream> Sounds, int? FlacBlockSize = null);
+
+    /// <summary>One sound stream of a probed clip.</summary>
+    public sealed record AudioStream(string? Codec, int InitialPadding, int? SampleRate);
+}

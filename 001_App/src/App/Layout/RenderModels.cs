@@ -38,3 +38,38 @@ public sealed record InputSource(string Path, double SeekSeconds, bool Loop, int
         }
     }
 }
+
+/// <summary>A prepared sound stem of a render: its file, channel count, and how it is mixed.</summary>
+/// <param name="KeepsChannels">Whether the stem keeps its own channel layout when it plays alone.</param>
+/// <param name="LimitsTrack">Whether the engine's limiter runs over the stem.</param>
+/// <param name="DucksOthers">Whether the stem lowers the other sounds while it plays.</param>
+public sealed record Stem(string Path, int Channels, bool KeepsChannels, bool LimitsTrack, bool DucksOthers);
+
+/// <summary>
+/// The ffmpeg inputs and filter graph of a preview mix; <paramref name="MapLabel"/> names the output to map
+/// directly, or is null when the graph's own output is used. <see cref="MainReadLate"/> is how far into the
+/// main file the mix starts reading.
+/// </summary>
+public sealed record PreviewGraph(
+    IReadOnlyList<InputSource> Inputs,
+    IReadOnlyList<string> Graph,
+    string? MapLabel,
+    IReadOnlyList<string> Filters,
+    double Seconds,
+    double Tail,
+    bool HasSound)
+{
+    public double MainReadLate { get; init; }
+}
+
+/// <summary>The ffmpeg inputs and filter graph of one lane's sound, or of the main input read directly.</summary>
+public sealed record LaneGraph(
+    IReadOnlyList<InputSource> Inputs,
+    IReadOnlyList<string> Graph,
+    string OutputLabel,
+    IReadOnlyList<string> Filters,
+    int Channels,
+    bool Ducks,
+    bool ReadsMainDirectly,
+    bool Amplified,
+    double Seconds);

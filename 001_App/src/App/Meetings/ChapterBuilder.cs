@@ -1,4 +1,5 @@
 using App.ModelFit;
+using TaskItem = App.Meetings.ActionItem;
 
 namespace App.Meetings;
 

@@ -1,3 +1,4 @@
+using ImageModel = App.Meetings.ModelSpec;
 namespace App.Meetings;
 
 /// <summary>

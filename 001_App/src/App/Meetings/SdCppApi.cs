@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using App.Strings;
+using ImageModel = App.Meetings.ModelSpec;
 
 namespace App.Meetings;
 

@@ -202,6 +202,13 @@ public static class ModelCatalog
     /// </summary>
     public static IReadOnlyList<ModelSpec> FilterByInputKind(bool pictures)
         => [.. All.Where(model => pictures ? model.FromPicture : model.FromText)];
+
+    /// <summary>
+    /// The models the selector may pick from: the one EvteFen has always shipped, or, with
+    /// <paramref name="boost"/>, every model that can be driven from text.
+    /// </summary>
+    public static IReadOnlyList<ModelSpec> Bundled(bool boost)
+        => boost ? FilterByInputKind(pictures: false) : [.. All.Where(model => model.Id == ZImageTurboId)];
 }
 
 /// <summary>How a given model fits on the computer one is running on.</summary>

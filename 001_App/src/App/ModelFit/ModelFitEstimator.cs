@@ -5,6 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using App.Meetings;
 using App.Strings;
+using i = App.ModelFit.ModelInfo;
+using J = App.ModelFit.ModelRegistry;
+using K = App.ModelFit.HardwareFacts;
+using L = App.ModelFit.ModelFitResult;
+using l = App.ModelFit.BenchmarkMeasurement;
 
 public static class ModelFitEstimator
 {
@@ -367,7 +372,7 @@ public static class ModelFitEstimator
 
         // The nearest benchmark is the one whose cost ratio to this model has the smallest
         // absolute log, so being half as costly and twice as costly count as equally far.
-        System.ValueTuple<l, i> nearest = usable.Select(measurement => new System.ValueTuple<l, i>(measurement, J.A(measurement.ModelId))).Where(pair => pair.Item2 is not null && pair.Item2.Kind == model.Kind && pair.Item2.RelativeCost > 0d).OrderBy(pair => System.Math.Abs(System.Math.Log(model.RelativeCost / pair.Item2.RelativeCost))).ThenByDescending(pair => pair.Item1.OnBattery == hardware.OnBattery).FirstOrDefault();
+        System.ValueTuple<l, i> nearest = usable.Select(measurement => new System.ValueTuple<l, i>(measurement, J.FindById(measurement.ModelId))).Where(pair => pair.Item2 is not null && pair.Item2.Kind == model.Kind && pair.Item2.RelativeCost > 0d).OrderBy(pair => System.Math.Abs(System.Math.Log(model.RelativeCost / pair.Item2.RelativeCost))).ThenByDescending(pair => pair.Item1.OnBattery == hardware.OnBattery).FirstOrDefault();
         if (nearest.Item2 is not null && model.RelativeCost > 0.0)
         {
             // Scaling is linear in cost; a benchmark of 20 min/hour at cost 1 gives 40 for a model

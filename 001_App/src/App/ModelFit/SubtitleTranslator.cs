@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using App.Strings;
+using SubtitleRecord = App.Meetings.TranscriptSegment;
 
 namespace App.ModelFit;
 
@@ -491,7 +492,7 @@ public static class SubtitleTranslator
     private static bool MatchesTargetScript(string translatedText, Language targetLanguage)
     {
         var counts = TextMetrics.CountCharClasses(translatedText);
-        var expectedClasses = TextMetrics.ExpectedCharClasses(targetLanguage);
+        var expectedClasses = TextMetrics.GetCharClasses(targetLanguage);
         var matchingWeight = 0d;
         var totalWeight = 0d;
 

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Globalization;
+using Cue = App.Meetings.TranscriptSegment;
 
 namespace App.ModelFit;
 

@@ -64,3 +64,9 @@ public static class FrameScheduler
         return (ranges, new ClipSequence(steps, changes, frameRate, null, null));
     }
 }
+
+/// <summary>
+/// A point where the next clip starts in the target, with the channel change (transition) into it and
+/// the change's length; <paramref name="Score"/> is how strongly the point was chosen.
+/// </summary>
+public sealed record ScheduledCrossfadePoint(long StartFrame, int Change, double ChangeSeconds, double Score);

@@ -3,6 +3,10 @@ using System.Linq;
 using App.Meetings;
 using App.ModelFit;
 using App.Strings;
+using Model = App.Meetings.ModelSpec;
+using Tier = App.Meetings.ResidencyPlan;
+using Models = App.Meetings.ModelCatalog;
+using Capabilities = App.ModelFit.HardwareFacts;
 
 namespace App.Styling;
 
@@ -26,7 +30,7 @@ public static class ModelSelector
         // Option3 tier, whatever the hardware.
         if (!allowGpu || !capabilities.Is64BitProcess)
         {
-            return new Tier(SourceKind.Option3, Translator.Passthrough(StringTable.TierNoGpuAllowed()), flush: false, needsDownload: false, vae: false);
+            return new Tier(SourceKind.Option3, Translator.Passthrough(StringTable.TierNoGpuAllowed()), KeepInMemory: true, ReaderOnProcessor: false, TileCoder: false);
         }
 
         // Option1 cards are judged by total memory against the shared-memory need, not by graphics
@@ -37,29 +41,29 @@ public static class ModelSelector
             // it drops to Option2.
             if (capabilities.TotalMemoryBytes >= catalog.SharedMemoryBytes + 6442450944L)
             {
-                return new Tier(SourceKind.Option0, Translator.Passthrough(StringTable.TierSharedMemoryRoomy()), flush: false, needsDownload: false, vae: false);
+                return new Tier(SourceKind.Option0, Translator.Passthrough(StringTable.TierSharedMemoryRoomy()), KeepInMemory: true, ReaderOnProcessor: false, TileCoder: false);
             }
 
             if (capabilities.TotalMemoryBytes < catalog.SharedMemoryBytes)
             {
-                return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierSharedMemoryShort()), flush: false, needsDownload: true, vae: false);
+                return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierSharedMemoryShort()), KeepInMemory: true, ReaderOnProcessor: true, TileCoder: false);
             }
 
-            return new Tier(SourceKind.Option1, Translator.Passthrough(StringTable.TierSharedMemoryTight()), flush: false, needsDownload: true, vae: false);
+            return new Tier(SourceKind.Option1, Translator.Passthrough(StringTable.TierSharedMemoryTight()), KeepInMemory: true, ReaderOnProcessor: true, TileCoder: false);
         }
 
         // A card that is unusable, of kind Option0, or reports zero or negative memory gets the
         // Option2 tier.
         if (!capabilities.GpuUsable || capabilities.GpuKind == Status.Option0 || capabilities.GpuMemoryBytes <= 0)
         {
-            return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierNoUsableGpu()), flush: false, needsDownload: true, vae: false);
+            return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierNoUsableGpu()), KeepInMemory: true, ReaderOnProcessor: true, TileCoder: false);
         }
 
         // An Option4 card short of the full graphics need skips the partial tier that other cards
         // may reach.
         if (capabilities.GpuKind == Status.Option4 && capabilities.GpuMemoryBytes < catalog.GraphicsBytes)
         {
-            return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierGpuKindShort()), flush: true, needsDownload: true, vae: false);
+            return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierGpuKindShort()), KeepInMemory: false, ReaderOnProcessor: true, TileCoder: false);
         }
 
         if (capabilities.GpuMemoryBytes >= catalog.GraphicsBytes)
@@ -67,7 +71,7 @@ public static class ModelSelector
             bool roomToSpare = capabilities.GpuMemoryBytes >= catalog.GraphicsBytes + 6442450944L;
             // The vae flag is set only when the model fits without six gibibytes to spare and has
             // no VisionId.
-            return new Tier(SourceKind.Option0, Translator.Passthrough(StringTable.TierGpuFits()), flush: false, needsDownload: false, vae: !roomToSpare && catalog.VisionId == null);
+            return new Tier(SourceKind.Option0, Translator.Passthrough(StringTable.TierGpuFits()), KeepInMemory: true, ReaderOnProcessor: false, TileCoder: !roomToSpare && catalog.VisionId == null);
         }
 
         if (capabilities.GpuMemoryBytes >= catalog.LeastGraphicsBytes)
@@ -76,13 +80,13 @@ public static class ModelSelector
             // partial tier.
             if (capabilities.TotalMemoryBytes <= 0 || capabilities.TotalMemoryBytes >= catalog.MemoryBytes)
             {
-                return new Tier(SourceKind.Option1, Translator.Passthrough(StringTable.TierGpuPartial()), flush: true, needsDownload: true, vae: false);
+                return new Tier(SourceKind.Option1, Translator.Passthrough(StringTable.TierGpuPartial()), KeepInMemory: false, ReaderOnProcessor: true, TileCoder: false);
             }
 
-            return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierGpuPartialLowMemory()), flush: true, needsDownload: true, vae: false);
+            return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierGpuPartialLowMemory()), KeepInMemory: false, ReaderOnProcessor: true, TileCoder: false);
         }
 
-        return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierGpuTooSmall()), flush: true, needsDownload: true, vae: false);
+        return new Tier(SourceKind.Option2, Translator.Passthrough(StringTable.TierGpuTooSmall()), KeepInMemory: false, ReaderOnProcessor: true, TileCoder: false);
     }
 
     /// <summary>

@@ -417,3 +417,11 @@ public sealed record TrimRequest(
   private string Trim(string prefix) =>
     Length is not { } l ? $"{prefix}.mkv" : string.Create(CultureInfo.InvariantCulture, $@"{prefix}-for-{l:0.###}");
 }
+
+/// <summary>The parts of the output file names of an early trim: the picture and the sound are trimmed into files of their own.</summary>
+public static class Title
+{
+    public const string UnreservedSubtitleComponent = "trim";
+    public const string VideoExclusivePostfix = "-picture";
+    public const string AudioExclusivePostfix = "-sound";
+}

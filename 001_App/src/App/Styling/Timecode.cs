@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using App.Strings;
+using SegmentSpec = App.Styling.TrimRequest;
 namespace App.Styling;
 
 public static class Timecode
@@ -122,4 +123,15 @@ public sealed record FrameSpan(double Start, global::System.Int64? Frames, doubl
         }
         return latest;
     }
+}
+
+/// <summary>The frame grid of a stream that starts at <paramref name="Origin"/> seconds and runs at <paramref name="Rate"/> frames a second.</summary>
+public readonly record struct FrameAlignment(double Origin, double Rate)
+{
+    /// <summary>Null when the origin or the rate can't anchor a grid.</summary>
+    public static FrameAlignment? TryCreate(double origin, double rate) =>
+        double.IsFinite(origin) && double.IsFinite(rate) && rate > 0 ? new FrameAlignment(origin, rate) : null;
+
+    /// <summary>The time on the grid nearest to <paramref name="seconds"/>; halves round away from zero.</summary>
+    public double Align(double seconds) => Origin + Math.Round((seconds - Origin) * Rate, MidpointRounding.AwayFromZero) / Rate;
 }
