@@ -279,7 +279,7 @@ public static class SubtitleConverter
         TimeSpan endTime = entry.End < entry.Start ? entry.Start : entry.End;
 
         builder.Append(FormatTimestamp(entry.Start, millisecondsSeparator))
-            .Append(TransportScriptConstants.TimeRangeArrow)
+            .Append(" " + TransportScriptConstants.TimeRangeArrow + " ")
             .Append(FormatTimestamp(endTime, millisecondsSeparator))
             .Append('\n');
     }

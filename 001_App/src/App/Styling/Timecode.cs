@@ -132,6 +132,6 @@ public readonly record struct FrameAlignment(double Origin, double Rate)
     public static FrameAlignment? TryCreate(double origin, double rate) =>
         double.IsFinite(origin) && double.IsFinite(rate) && rate > 0 ? new FrameAlignment(origin, rate) : null;
 
-    /// <summary>The time on the grid nearest to <paramref name="seconds"/>; halves round away from zero.</summary>
-    public double Align(double seconds) => Origin + Math.Round((seconds - Origin) * Rate, MidpointRounding.AwayFromZero) / Rate;
+    /// <summary>The time <paramref name="offset"/> seconds after the origin, moved to the nearest frame; halves round away from zero.</summary>
+    public double Align(double offset) => Origin + Math.Round(offset * Rate, MidpointRounding.AwayFromZero) / Rate;
 }
