@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
-using EvteFen.Desktop.Streaming;
+using PathResolver = App.Runtime.ExternalToolLocator;
 
 namespace Capture2;
 

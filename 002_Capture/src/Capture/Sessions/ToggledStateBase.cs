@@ -30,4 +30,12 @@ internal abstract class ToggledStateBase : Capture2.ICaptureBackend, IDisposable
 
 	protected virtual void Reset() { }
 
+	/// <summary>Forgets every switched-on state and resets the back end.</summary>
+	public void Dispose()
+	{
+		lock (sync)
+			activeNames.Clear();
+		Reset();
+	}
+
 }
