@@ -21,6 +21,7 @@ public static class DesktopHarness
     [ModuleInitializer]
     internal static void IsolateSettingsAndServer()
     {
+        Directory.CreateDirectory(ConfigHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
         // Nothing listens on this port, so every server request fails as with no connection.
         Environment.SetEnvironmentVariable("EVTEFEN_SERVER", "http://127.0.0.1:9/");
@@ -30,7 +31,7 @@ public static class DesktopHarness
     public static readonly List<Window> OpenWindows = [];
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<EvteFen.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+        AppBuilder.Configure<EvteFen.Desktop.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .AfterSetup(_ =>
             {
                 Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (window, _) => OpenWindows.Add((Window)window));

@@ -130,6 +130,21 @@ public class DesktopScreensTests
         Assert.True(await result);
     }
 
+    [AvaloniaFact] // L81: an image is decoded and shrunk to the size asked, never enlarged
+    public void BitmapLoader_ShrinksAnImage()
+    {
+        using var source = new SkiaSharp.SKBitmap(400, 200);
+        source.Erase(SkiaSharp.SKColors.Orange);
+        using var png = new MemoryStream();
+        source.Encode(png, SkiaSharp.SKEncodedImageFormat.Png, 100);
+        png.Position = 0;
+
+        using var small = ClockSkew.BitmapLoader.LoadBitmap(png, 100);
+        Assert.Equal(new Avalonia.PixelSize(100, 50), small.PixelSize);
+        png.Position = 0;
+        Assert.Equal(new Avalonia.PixelSize(400, 200), ClockSkew.BitmapLoader.LoadBitmap(png, 1000).PixelSize);
+    }
+
     [AvaloniaFact] // D12
     public void StoredThemeAppliesToEachWindow()
     {

@@ -18,7 +18,8 @@ public static partial class BitmapLoader
             return new Bitmap(stream);
         }
 
-        using var codec = SKCodec.Create(stream) ?? throw new InvalidOperationException("The image can't be decoded.");
+        // The caller keeps its stream: the codec reads it through a wrapper that leaves it open.
+        using var codec = SKCodec.Create(new SKManagedStream(stream, disposeManagedStream: false)) ?? throw new InvalidOperationException("The image can't be decoded.");
         return LoadBitmap(codec, size.Value, null, interpolationMode);
     }
 
