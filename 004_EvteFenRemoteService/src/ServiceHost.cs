@@ -7,7 +7,7 @@ namespace EvteFen.RemoteService;
 /// turns a stop request into a clean listener shutdown with an exit code the manager does not treat
 /// as a failure.
 /// </summary>
-internal static class ServiceHost
+internal static partial class ServiceHost
 {
     private const uint SERVICE_CONTROL_STOP = 1;
     private const uint SERVICE_CONTROL_INTERROGATE = 4;

@@ -237,7 +237,7 @@ internal static class ServiceUpdate
             return "not-the-service";
         }
 
-        if (!EvteFen.Core.Remote.RemoteServiceVersion.IsNewer(version.ProductVersion, Program.Version))
+        if (!App.Remote.VersionComparer.IsNewerThan(version.ProductVersion ?? string.Empty, Program.Version))
         {
             return "not-newer";
         }
