@@ -97,11 +97,12 @@ internal static unsafe class Native
     /// <summary>The SID of the user signed in to the session, or null when nobody is.</summary>
     public static string? ConsoleUserSid(uint session)
     {
-        if (session == uint.MaxValue || !WTSQueryUserToken(session, out var token))
-        {
-            return null;
-        }
+        return session != uint.MaxValue && WTSQueryUserToken(session, out var token) ? TokenUserSid(token) : null;
+    }
 
+    /// <summary>The SID of a token's user; the token is closed.</summary>
+    private static string? TokenUserSid(nint token)
+    {
         try
         {
             using var identity = new WindowsIdentity(token);
@@ -124,20 +125,7 @@ internal static unsafe class Native
 
         try
         {
-            if (!OpenProcessToken(process, TOKEN_QUERY, out var token))
-            {
-                return null;
-            }
-
-            try
-            {
-                using var identity = new WindowsIdentity(token);
-                return identity.User?.Value;
-            }
-            finally
-            {
-                CloseHandle(token);
-            }
+            return OpenProcessToken(process, TOKEN_QUERY, out var token) ? TokenUserSid(token) : null;
         }
         finally
         {
