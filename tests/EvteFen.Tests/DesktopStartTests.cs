@@ -50,6 +50,20 @@ public class DesktopStartTests
         Assert.Equal(1, lifetime.ExitCode);
     }
 
+    [AvaloniaFact] // D2: the activation service's refusal is shown and nothing is recorded
+    public void RefusedAcceptanceShowsTheServersMessage()
+    {
+        using var server = Server(null, null, TimeSpan.Zero);
+        Settings(null, acceptedTerms: false);
+        var welcome = (LegalConsentWindow)Start().MainWindow!;
+        welcome.AcceptCheckBox.IsChecked = true;
+        Click(welcome.AcceptButton);
+        WaitUntil(() => welcome.AcceptButton.IsEnabled);
+        Assert.Contains("This server does not record acceptances.", welcome.StatusTextBlock.Text);
+        Assert.False(welcome.Accepted);
+        Assert.Null(new SettingsService().Load().AcceptedLegalTermsSha256);
+    }
+
     [AvaloniaFact] // D3, and a re-acceptance keeps the language
     public void LanguageChoiceIsSavedAppliedAndReplacesTheWindowInPlace()
     {
@@ -72,14 +86,23 @@ public class DesktopStartTests
     }
 
     [AvaloniaFact] // D11
-    public void UnhandledErrorOnTheUiThreadIsLoggedOnOneLine()
+    public void UnobservedTaskErrorIsLoggedOnOneLine()
     {
         var log = Path.Combine(ConfigHome, "Client", "Logs", "unhandled-exceptions.log");
         Directory.CreateDirectory(Path.GetDirectoryName(log)!);
         File.Delete(log);
-        Dispatcher.UIThread.Post(() => throw new InvalidOperationException("first line\nsecond line"));
-        Dispatcher.UIThread.RunJobs();
+        LeaveAFaultedTask();
+        for (int i = 0; i < 100 && !File.Exists(log); i++)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Thread.Sleep(20);
+        }
         var line = Assert.Single(File.ReadAllLines(log));
-        Assert.Contains("\tDispatcherUIThread\tstate=HANDLED\tSystem.InvalidOperationException: first line second line", line);
+        Assert.Contains("\tUnobservedTask\tstate=HANDLED\tSystem.AggregateException:", line);
+        Assert.Contains("first line second line", line);
     }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void LeaveAFaultedTask() => _ = Task.Run(() => throw new InvalidOperationException("first line\nsecond line"));
 }
