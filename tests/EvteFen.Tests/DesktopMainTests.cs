@@ -30,13 +30,13 @@ public class DesktopMainTests
         Assert.IsType<MainWindow>(lifetime.MainWindow);
 
         var titles = new List<string> { Answer(lifetime, yes: false), Answer(lifetime, yes: true) };
-        if (!Directory.Exists("/dev/dri")) titles.Add(Answer(lifetime, yes: true));
+        if (!GraphicsDriver.IsPresent()) titles.Add(Answer(lifetime, yes: true));
         titles.Add(Answer(lifetime, yes: true));
         titles.Add(Answer(lifetime, yes: true));
         titles.Add(Answer(lifetime, yes: true));
 
         var expected = new List<string> { "Update available", "Your clock is wrong", "Sign in", "Sign in", "Getting started" };
-        if (!Directory.Exists("/dev/dri")) expected.Insert(2, "No graphics driver");
+        if (!GraphicsDriver.IsPresent()) expected.Insert(2, "No graphics driver");
         Assert.Equal(expected, titles);
         var saved = new SettingsService().Load();
         Assert.False(saved.WelcomeSignInPending || saved.WelcomeTipsPending);
