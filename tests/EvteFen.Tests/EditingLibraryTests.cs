@@ -177,6 +177,14 @@ public class EditingLibraryTests
         Assert.Equal(" ", PseudoLocalizer.Pseudolocalize(" "));
     }
 
+    [Fact] // L47 (JSON keys hidden): a body that is no JSON comes back as the error, cut to 200 characters
+    public void SdCppApi_ErrorMessageFromAPlainBody()
+    {
+        Assert.Equal("model not loaded", SdCppApi.ExtractErrorMessage("model not loaded"));
+        Assert.Equal(new string('x', 200), SdCppApi.ExtractErrorMessage(new string('x', 300)));
+        Assert.Null(SdCppApi.ReadRootString("not json"));
+    }
+
     [Fact] // L48
     public void ModelCatalog_ListsModelsByInputAndResidency()
     {
