@@ -40,14 +40,15 @@ public static class ClipIntake
             return;
         }
 
+        var item = text.Trim();
         Action<string>? received;
         lock (Gate)
         {
-            Items.Add(text.Trim());
+            Items.Add(item);
             received = _received;
         }
 
         ShowProvider?.Invoke();
-        received?.Invoke(text.Trim());
+        received?.Invoke(item);
     }
 }
