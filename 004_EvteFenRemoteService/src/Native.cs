@@ -172,8 +172,9 @@ internal static unsafe class Native
 
         try
         {
-            // WTSINFOEXW: Level (4 bytes), then WTSINFOEX_LEVEL1_W: SessionId, SessionState, SessionFlags.
-            return bytes >= 16 && Marshal.ReadInt32(buffer, 12) == WTS_SESSIONSTATE_LOCK;
+            // WTSINFOEXW: Level (4 bytes), then WTSINFOEX_LEVEL1_W, 8-byte aligned for its LARGE_INTEGER
+            // fields: SessionId at 8, SessionState at 12, SessionFlags (the lock state) at 16.
+            return bytes >= 20 && Marshal.ReadInt32(buffer, 16) == WTS_SESSIONSTATE_LOCK;
         }
         finally
         {

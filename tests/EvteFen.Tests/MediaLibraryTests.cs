@@ -37,6 +37,7 @@ public class MediaLibraryTests
         var vtt = SubtitleConverter.ToWebVtt([Cue(1.5, 3, "Hello")], "Made here");
         Assert.StartsWith("WEBVTT\n\nNOTE\nMade here\n\n", vtt);
         Assert.Contains("00:00:01.500 --> 00:00:03.000", vtt);
+        Assert.Contains("\na &lt; b &amp; <i>c</i>\n", SubtitleConverter.ToWebVtt([Cue(0, 1, "a < b & <I>c</i>")], "n"));
     }
 
     [Fact] // L53 (prompts hidden): lines are batched in order and each batch stays within its limits

@@ -97,23 +97,25 @@ public class RuntimeTests
         Assert.Equal((2, 2, 8, true), (frame.Width, frame.Height, frame.Stride, frame.IsCamera));
     }
 
-    [Fact] // L84: the player starts on LibVLC, or says why it can't
-    public void VlcPlayer_StartsOrReportsTheFailure()
+    [Fact] // L84: a WAV tone fed to the player on LibVLC reaches the playing state
+    public async Task VlcPlayer_PlaysAFedStream()
     {
-        var logged = new List<string>();
         using var player = new Capture2.VlcPlayer();
-        bool started = player.Start((_, detail) => logged.Add(detail));
-        if (Capture2.LibVlcHost.Instance is null)
+        Assert.True(player.Start((_, detail) => Assert.Fail(detail)));
+        const int rate = 8000, seconds = 60;
+        var wav = new MemoryStream();
+        using (var writer = new BinaryWriter(wav, System.Text.Encoding.ASCII, leaveOpen: true))
         {
-            Assert.False(started);
-            Assert.Equal([Capture2.LibVlcHost.FailureReason], logged);
+            writer.Write("RIFF"u8); writer.Write(36 + rate * 2 * seconds); writer.Write("WAVEfmt "u8);
+            writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(rate); writer.Write(rate * 2); writer.Write((short)2); writer.Write((short)16);
+            writer.Write("data"u8); writer.Write(rate * 2 * seconds);
+            for (int i = 0; i < rate * seconds; i++) writer.Write((short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / rate)));
         }
-        else
-        {
-            Assert.True(started);
-            player.FeedFrame(new byte[188]);
-            player.Muted = true;
-        }
+        player.FeedFrame(wav.ToArray());
+        player.Muted = true;
+        var vlc = (LibVLCSharp.Shared.MediaPlayer)typeof(Capture2.VlcPlayer).GetField("player", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(player)!;
+        for (int wait = 0; wait < 200 && vlc.State != LibVLCSharp.Shared.VLCState.Playing; wait++) await Task.Delay(100);
+        Assert.Equal(LibVLCSharp.Shared.VLCState.Playing, vlc.State);
     }
 
     [Fact] // L85: a file that grows is copied into the FIFO, to its end after Close

@@ -316,9 +316,9 @@ public static class SubtitleConverter
             {
                 // Preserve recognised tags but escape the rest.
                 Match tag = HtmlTagAttributePattern.Match(text, i);
-                // A matched tag is copied in lower case and its whole length is skipped, so its
-                // brackets are not escaped.
-                if (tag.Success)
+                // The regex may find a later tag, so a match counts only when it begins exactly at i;
+                // it is copied in lower case and its whole length is skipped, so its brackets are not escaped.
+                if (tag.Success && tag.Index == i)
                 {
                     builder.Append(tag.Value.ToLowerInvariant());
                     i += tag.Length - 1;
