@@ -29,6 +29,7 @@ public class LibraryTests
         Assert.Equal(1080, info.VideoHeight);
         Assert.Contains("1080p", QualityParser.FormatSummary(info));
         Assert.Null(QualityParser.ParseQualityInfo("not a url").VideoHeight);
+        Assert.Equal(1080, QualityParser.ParseQualityInfo("https://video.example/play?width=1920&height=1080").VideoHeight);
     }
 
     [Fact] // L18

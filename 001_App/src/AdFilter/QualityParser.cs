@@ -24,11 +24,11 @@ public static class QualityParser
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
-    /// The bare "h" alternative can match inside longer words, e.g. "path=1080" reads as height
-    /// 1080.
+    /// The bare "h" must not follow a letter, so it is not taken from inside longer words such as
+    /// "width" or "path".
     /// </summary>
     private static readonly Regex HeightRegex = new(
-        @"(?:height|displayheight|h)[:=\s]*(?<height>\d{3,4})",
+        @"(?:height|displayheight|(?<![a-z])h)[:=\s]*(?<height>\d{3,4})",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex NumberRegex = new(
