@@ -89,6 +89,10 @@ public class StreamingLibraryTests
         var none = SourceMatcher.EvaluateCandidates([], loads, null, string.Empty);
         Assert.False(none.Decisive);
         Assert.Equal(1, none.UnmatchedFolders);
+        Assert.Equal(SourceMatcher.NoMatchingPlaylistReason, none.Reason);
+        // A playlist at the host root does not claim every folder on that host.
+        var root = SourceMatcher.EvaluateCandidates([Candidate("r", "https://other.example/master.m3u8")], loads, null, string.Empty);
+        Assert.Equal((null, 1), (root.Leader, root.UnmatchedFolders));
 
         var sticky = new StickySelector();
         Assert.True(sticky.ApplyEvaluation(playing, ["a"], T0));

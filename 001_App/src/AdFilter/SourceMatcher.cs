@@ -33,7 +33,7 @@ namespace AdFilter
             // ambiguous or unmatched totals.
             List<PlaylistDescription> active = [.. descriptions.Where(description => description.Loads > 0)];
             if (profiles.Count == 0)
-                return SourceMatchResult.NoCandidates(SegmentsLoadReason, active.Count, height, duration);
+                return SourceMatchResult.NoCandidates(active.Count == 0 ? NoActivityReason : NoMatchingPlaylistReason, active.Count, height, duration);
             int[] groupIds = GroupByRelation(profiles);
             Dictionary<int, CandidateTally> tallies = [];
             // The group playing in the element is marked before any folder credit. Tier starts at
@@ -99,7 +99,7 @@ namespace AdFilter
                 .ThenByDescending(verdict => verdict.Loads)
                 .ThenByDescending(verdict => verdict.Folders)];
             if (ranked.Count == 0)
-                return new SourceMatchResult(Array.Empty<CandidateVerdict>(), null, false, active.Count == 0 ? NoMatchingPlaylistReason : SegmentsLoadReason, matched, ambiguous, unmatched, height, duration);
+                return new SourceMatchResult(Array.Empty<CandidateVerdict>(), null, false, active.Count == 0 ? NoActivityReason : NoMatchingPlaylistReason, matched, ambiguous, unmatched, height, duration);
             CandidateVerdict leader = ranked[0];
             // The runner-up is the best later group without a mismatch. A mismatched group
             // therefore never blocks the leader.
@@ -182,8 +182,8 @@ namespace AdFilter
             // against 3 passes with a ratio of 2 and a gap of 3. 3 against 1 also passes with a
             // gap of 2.
             if (runnerUp is not null && runnerUp.Loads > 0 && !runnerUp.IsMismatch && (leader.Loads < runnerUp.Loads * 2 || leader.Loads - runnerUp.Loads < MinimumLeaderGap))
-                return (false, ElementPlaysOtherSourceReason);
-            return (true, TooFewLoadsReason);
+                return (false, CompetingStreamReason);
+            return (true, SegmentsLoadReason);
         }
 
         private static CandidateVerdict Summarize(int group, CandidateTally tally, List<CandidateProfile> profiles, int[] groupIds, int? playingHeight, double? playingDuration)
@@ -337,7 +337,7 @@ namespace AdFilter
 
         private static bool IsRootFolder(string folder)
         {
-            int marker = folder.IndexOf("m0.ts", StringComparison.Ordinal);
+            int marker = folder.IndexOf("://", StringComparison.Ordinal);
             return marker >= 0 && folder.IndexOf('/', marker + 3) == folder.Length - 1;
         }
 
