@@ -48,7 +48,7 @@ public class StreamingLibraryTests
         Assert.Equal(StreamDetectionReasonCodes.Ad, ad.ReasonCode);
         Assert.Equal("path contains keyword /ads/", ad.MatchedRule);
         Assert.Equal("host (Option2)", StreamDetector.Detect("https://cdn.example/live/x.m3u8", null!, null, rules).MatchedRule);
-        Assert.Equal("media type mpegurl", StreamDetector.Detect("https://cdn.example/v/x.m3u8", "application/x-mpegURL", null, rules).MatchedRule);
+        Assert.True(StreamDetector.Detect("https://cdn.example/play/x", "application/x-mpegURL", null, rules).IsDetected);
 
         Assert.True(StreamDetector.IsLikelyStream("https://x.example/hls/index", "text/plain"));
         Assert.False(StreamDetector.IsLikelyStream("https://x.example/v/seg.m4s", "video/mp4"));

@@ -162,12 +162,6 @@ public static class StreamDetector
     /// </summary>
     private static bool IsAdvertisement(Uri uri, string? mediaType, StreamDetectionRules rules, out string? reason)
     {
-        if (mediaType != null && mediaType.Contains("mpegurl", StringComparison.OrdinalIgnoreCase))
-        {
-            reason = "media type mpegurl";
-            return true;
-        }
-
         Resolution classification = UrlClassifier.Classify(uri);
         // Any classification other than Option0 is treated as advertising.
         if (classification != Resolution.Option0)
@@ -252,7 +246,7 @@ public static class StreamDetector
         }
 
         string lowerUrl = url.ToLowerInvariant();
-        return DeniedExtensions.Any(lowerUrl.EndsWith);
+        return SegmentSuffixes.Any(lowerUrl.EndsWith) || ManifestExtensions.Any(lowerUrl.EndsWith);
     }
 
     public static bool IsAdUrl(string url, long? contentLength)
@@ -278,7 +272,7 @@ public static class StreamDetector
         // DASH, is Unknown.
         return kind switch
         {
-            StreamKindNames.Video => StreamLifecycleKind.Vod,
+            StreamKindNames.Video => StreamLifecycleKind.Unknown,
             StreamKindNames.Audio when contentLength is > 0 => StreamLifecycleKind.Vod,
             _ => StreamLifecycleKind.Unknown
         };
