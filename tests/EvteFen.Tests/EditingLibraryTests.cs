@@ -46,6 +46,7 @@ public class EditingLibraryTests
         Assert.Equal([new Segment(0, 2.15), new Segment(2.85, 10)], kept);
         Assert.Equal(9.3, SilenceTools.TotalDuration(kept), 6);
         Assert.Empty(SilenceTools.FindNonSilence([], new Segment(3, 3), 0.5));
+        Assert.Equal([new Segment(0, 10)], SilenceTools.FindNonSilence([new Segment(5, 5.1)], new Segment(0, 10), 0.5));
     }
 
     [Fact] // L30 (filter text hidden): kept ranges are merged and placed back to back in samples

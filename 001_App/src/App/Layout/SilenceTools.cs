@@ -106,9 +106,8 @@ public static partial class SilenceTools
                 candidates.Add(new Segment(trimmedStart, trimmedEnd));
         }
 
-        // With nothing to cut this returns an empty list, not the whole window. Callers cannot
-        // tell this apart from "keep nothing".
-        if (candidates.Count == 0) return [];
+        // With nothing to cut the whole window is kept.
+        if (candidates.Count == 0) return [window];
 
         var segments = new List<Segment>();
         double cursor = window.Start;
