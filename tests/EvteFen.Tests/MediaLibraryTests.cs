@@ -24,8 +24,11 @@ public class MediaLibraryTests
         Assert.Equal(Category.Option4, ModelFitEstimator.EstimateFit(model, roomy with { Is64BitProcess = false }).Level);
         Assert.True(ModelFitEstimator.HasDiskSpace(model, roomy));
         Assert.False(ModelFitEstimator.HasDiskSpace(model, roomy with { FreeDiskBytes = 1_100_000_000 }));
-        var measured = ModelFitEstimator.EstimateFit(model, roomy, [new BenchmarkMeasurement("M", 12, false, false)]);
+        BenchmarkMeasurement[] benchmark = [new BenchmarkMeasurement("M", 12, false, false)];
+        var measured = ModelFitEstimator.EstimateFit(model, roomy, benchmark);
         Assert.Equal((12.0, true), (measured.MinutesPerHour!.Value, measured.IsMeasured));
+        // Text time follows the audio length at the measured minutes per hour, plus its startup.
+        Assert.Equal(TimeSpan.FromMinutes(12.25), ModelFitEstimator.EstimateTotalTime(null!, model, 5000, TimeSpan.FromHours(1), roomy, benchmark));
     }
 
     [Fact] // L52 (parse hidden): SRT and WebVTT are written with their own time formats

@@ -74,7 +74,7 @@ public static class ModelFitEstimator
         return PickBest(ModelsOf(kind).Select(model => Evaluate(model, hardware, measured)).ToList())?.Model;
     }
 
-    /// <summary>Estimated total time of one run: speech recognition by audio length plus text processing by input size,
+    /// <summary>Estimated total time of one run: speech recognition and text processing by audio length,
     /// each with a fixed startup charge. <paramref name="speechModel"/> or <paramref name="textModel"/> may be
     /// <see langword="null" /> to skip that step. Returns <see langword="null" /> when a needed speed is unknown.</summary>
     public static System.TimeSpan? EstimateTotalTime(i speechModel, i textModel, int inputCharacters, System.TimeSpan audioLength, K hardware, System.Collections.Generic.IReadOnlyCollection<l> measured = null)
@@ -104,9 +104,9 @@ public static class ModelFitEstimator
             {
                 return null;
             }
-            // The text cost scales with audio hours multiplied by the character count, so it grows
-            // with both.
-            total += System.TimeSpan.FromMinutes(textMinutes * audioHours * inputCharacters) + TextStartup;
+            // The text cost scales with audio hours, as the speed is given in minutes per hour of
+            // audio.
+            total += System.TimeSpan.FromMinutes(textMinutes * audioHours) + TextStartup;
         }
 
         return total;
