@@ -72,6 +72,11 @@ public sealed class SealedFileWriter : IDisposable {
             throw new IOException(Translator.Translate(StringTable.StringEntry1010()));
         }
 
+        // With no verified bytes to keep, the file starts over with a fresh header.
+        if (validatedLength == 0) {
+            return Create(path, passwordKey, relativePath, expectedLength);
+        }
+
         var file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, 64 * 1024);
         try {
             var header = new byte[SealedFile.HeaderSize];
