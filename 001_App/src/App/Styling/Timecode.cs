@@ -97,7 +97,7 @@ public sealed record FrameSpan(double Start, global::System.Int64? Frames, doubl
     {
         var from = start is { } x && double.IsFinite(x) ? global::System.Math.Max(0, x) : 0.0;
         var shift = offset is { } o && o > 0 && double.IsFinite(o) ? o : 0.0;
-        var first = FrameAlignment.TryCreate(from, rate) is { } alignment ? global::System.Math.Max(0, alignment.Align(shift)) : shift;
+        var first = FrameAlignment.TryCreate(from, rate) is { } alignment ? global::System.Math.Max(0, alignment.Align(shift)) : from + shift;
         // Precedence is explicitEnd, then start plus duration, then absolute end; non-finite or
         // non-positive values fall through.
         double? last = explicitEnd is { } given && given > from && double.IsFinite(given) ? given :
