@@ -20,6 +20,6 @@ public static class ValueWriter
     private static void Add(StringBuilder builder, string tagName, double d)
     {
         builder.Append("<Tag>\n  <Simple>\n    <Name>").Append(tagName).Append('\n');
-        builder.Append("</Name>\n    <String>").Append(d.ToString("0.000000", CultureInfo.InvariantCulture)).Append('\n');
+        builder.Append("</Name>\n    <String>").Append(d.ToString("0.000000", CultureInfo.InvariantCulture)).Append("</String>\n  </Simple>\n</Tag>\n");
     }
 }
