@@ -64,7 +64,7 @@ public static class HtmlLinkScanner
                 // its links on https.
                 if (raw.StartsWith("//", StringComparison.Ordinal))
                 {
-                    raw = baseUri.Scheme + Uri.SchemeDelimiter + raw;
+                    raw = baseUri.Scheme + ":" + raw;
                 }
 
                 // Relative hrefs are resolved against the page address; anything that ends up
