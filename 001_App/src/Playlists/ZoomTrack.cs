@@ -82,7 +82,7 @@ public sealed record ZoomTrack(IReadOnlyList<ZoomKeyframe> Keyframes, bool Smoot
         string zoom = BuildExpression(startTime, keyframe => keyframe.Zoom);
         string centerX = BuildExpression(startTime, keyframe => keyframe.CenterX);
         string centerY = BuildExpression(startTime, keyframe => keyframe.CenterY);
-        return FormattableString.Invariant($@"crop=w='iw/{zoom}':h='ih/{zoom}':x='(iw-ow)*{centerX}':y='(ih-oh)*{centerY}'");
+        return FormattableString.Invariant($@"crop=w='iw/{zoom}':h='ih/{zoom}':x='iw*{centerX}-ow/2':y='ih*{centerY}-oh/2'");
     }
 
     public string BuildExpression(double startTime, Func<ZoomKeyframe, double> selector)
@@ -148,7 +148,7 @@ public sealed record ZoomTrack(IReadOnlyList<ZoomKeyframe> Keyframes, bool Smoot
         }
 
         // This is progress through the segment, from 0 at the left keyframe to 1 at the right one.
-        var text = FormattableString.Invariant($"(t-{ToInvariantString(left.Time - startTime)})/{ToInvariantString(right.Time - left.Time)}");
+        var text = FormattableString.Invariant($"clip((t-{ToInvariantString(left.Time - startTime)})/{ToInvariantString(right.Time - left.Time)},0,1)");
         sb.Append('(');
         sb.Append(ToInvariantString(num));
         sb.Append('+');
