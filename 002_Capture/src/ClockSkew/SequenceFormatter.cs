@@ -86,7 +86,7 @@ public static class SequenceFormatter
         // 1.15 minus the one-second average gives 0.15 s.
         var soft = FormatSeconds(1.15 - AverageClipSeconds);
         var format = "format=yuv420p";
-        var tail = "pts=PTS-STARTPTS";
+        var tail = "setpts=PTS-STARTPTS";
         return type switch
         {
             1 => $"fade=t=in:st=0:d={soft}:alpha=1,fade=t=out:st={overlap},{format},{tail}",
