@@ -137,16 +137,26 @@ internal static class ServiceUpdate
             var installedFfmpeg = Path.Combine(Folder, "ffmpeg.exe");
             if (useFfmpeg)
             {
-                // The installed helper is kept as a backup; if the new one cannot be moved in, the
+                // An installed helper is kept as a backup; if the new one cannot be moved in, the
                 // backup goes back before the error reaches the outer handler.
-                File.Move(installedFfmpeg, installedFfmpeg + ".old", overwrite: true);
+                if (File.Exists(installedFfmpeg))
+                {
+                    File.Move(installedFfmpeg, installedFfmpeg + ".old", overwrite: true);
+                }
+                else
+                {
+                    Delete(installedFfmpeg + ".old");
+                }
                 try
                 {
                     File.Move(ffmpegCopy, installedFfmpeg);
                 }
                 catch (Exception)
                 {
-                    File.Move(installedFfmpeg + ".old", installedFfmpeg, overwrite: true);
+                    if (File.Exists(installedFfmpeg + ".old"))
+                    {
+                        File.Move(installedFfmpeg + ".old", installedFfmpeg, overwrite: true);
+                    }
                     throw;
                 }
             }
