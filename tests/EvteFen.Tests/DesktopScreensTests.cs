@@ -74,7 +74,7 @@ public class DesktopScreensTests
         var main = Main(s => s.BrowserHistory =
         [
             new("Older", "https://old.example/", now.AddDays(-5)),
-            new(null, "https://today.example/first", now.Date.AddHours(1)),
+            new(null, "https://today.example/first", now.Date),
             new("  Latest  ", "https://today.example/latest", now),
             new("Yesterday's", "https://y.example/", now.AddDays(-1)),
         ]);
