@@ -7,7 +7,7 @@ using static EvteFen.Tests.DesktopHarness;
 
 namespace EvteFen.Tests;
 
-// D4–D7: the main window's startup prompts, the silent start, clip intake and the app menu.
+// The main window's startup prompts, the silent start, clip intake and the app menu.
 [Collection("Desktop")]
 public class DesktopMainTests
 {
@@ -21,7 +21,7 @@ public class DesktopMainTests
         return info;
     }
 
-    [AvaloniaFact] // D4: the prompts come one at a time, in order, and each pending choice once
+    [AvaloniaFact] // the prompts come one at a time, in order, and each pending choice once
     public void StartupPromptsRunInOrder()
     {
         using var server = Server(UpdateFiles(out var package), package, TimeSpan.FromHours(3));
@@ -43,7 +43,7 @@ public class DesktopMainTests
         Assert.Null(saved.SignedInAccount);
     }
 
-    [AvaloniaFact] // D4 update and D7 while updating: a checked package starts and the program ends
+    [AvaloniaFact] // a checked package starts and the program ends
     public void AcceptedUpdateIsCheckedStartedAndTheMenuThenOnlyShowsTheWindow()
     {
         using var server = Server(UpdateFiles(out var package), package, TimeSpan.Zero);
@@ -61,7 +61,7 @@ public class DesktopMainTests
         Assert.True(main.IsVisible);
     }
 
-    [AvaloniaFact] // D4: a package that does not match its hash is deleted and not started
+    [AvaloniaFact] // a package that does not match its hash is deleted and not started
     public void UpdateWithWrongHashIsRefused()
     {
         using var server = Server(UpdateFiles(out var package), package, TimeSpan.Zero);
@@ -78,7 +78,7 @@ public class DesktopMainTests
         Assert.Null(lifetime.ExitCode);
     }
 
-    [AvaloniaFact] // D4: no answer from the server shows no update prompt
+    [AvaloniaFact] // no answer from the server shows no update prompt
     public void NoServerAnswerShowsNoUpdatePrompt()
     {
         Environment.SetEnvironmentVariable("EVTEFEN_SERVER", "http://127.0.0.1:9/");
@@ -88,7 +88,7 @@ public class DesktopMainTests
         Assert.NotEqual("Update available", title);
     }
 
-    [AvaloniaFact] // D5
+    [AvaloniaFact]
     public void SilentStartKeepsTheWindowHiddenWhileThePromptsRun()
     {
         Environment.SetEnvironmentVariable("EVTEFEN_SERVER", "http://127.0.0.1:9/");
@@ -103,7 +103,7 @@ public class DesktopMainTests
         Assert.True(main.IsVisible);
     }
 
-    [AvaloniaFact] // D6
+    [AvaloniaFact]
     public void UrlsAndClipDataFilesOnTheCommandLineShowInTheWindow()
     {
         var clip = Path.Combine(Directory.CreateTempSubdirectory().FullName, "saved.clipdata");
@@ -116,7 +116,7 @@ public class DesktopMainTests
         Assert.DoesNotContain("not-a-url", main.ViewModel.Clips);
     }
 
-    [AvaloniaFact] // D6: during the welcome an item brings the welcome forward and is kept for the main window
+    [AvaloniaFact] // during the welcome an item brings the welcome forward and is kept for the main window
     public void ClipDuringTheWelcomeIsKeptForTheMainWindow()
     {
         Settings(null, acceptedTerms: false);
@@ -130,7 +130,7 @@ public class DesktopMainTests
         Assert.Contains("https://during.example/welcome", main.ViewModel.Clips);
     }
 
-    [AvaloniaFact] // D7, and D12 through the settings
+    [AvaloniaFact]
     public void AboutAndSettingsOpenFromTheAppMenu()
     {
         Environment.SetEnvironmentVariable("EVTEFEN_SERVER", "http://127.0.0.1:9/");

@@ -11,7 +11,7 @@ using static EvteFen.Tests.DesktopHarness;
 
 namespace EvteFen.Tests;
 
-// D8–D10, D12: saved addresses, browser history, the after-queue countdown and the themes.
+// Saved addresses, browser history, the after-queue countdown and the themes.
 [Collection("Desktop")]
 public class DesktopScreensTests
 {
@@ -28,7 +28,7 @@ public class DesktopScreensTests
         return window.GetVisualDescendants().OfType<Button>().Where(b => Equals(b.Content, text)).ElementAt(index);
     }
 
-    [AvaloniaFact] // D8
+    [AvaloniaFact]
     public void SavedAddressOpensIntoTheMainWindowAndDeletesAfterConfirming()
     {
         var main = Main(s => s.SavedBrowserAddresses = ["https://a.example/", "https://b.example/"]);
@@ -51,7 +51,7 @@ public class DesktopScreensTests
         Assert.False(saved.IsVisible);
     }
 
-    [AvaloniaFact] // D8: removal ignores case; a removal that fails reloads the rows; no rows shows the empty state
+    [AvaloniaFact] // removal ignores case; a removal that fails reloads the rows; no rows shows the empty state
     public void RemovalRulesOfSavedAddresses()
     {
         var main = Main(s => s.SavedBrowserAddresses = ["https://A.example/"]);
@@ -67,7 +67,7 @@ public class DesktopScreensTests
         Assert.False(saved.AddressesScrollViewer.IsVisible);
     }
 
-    [AvaloniaFact] // D9
+    [AvaloniaFact]
     public void HistoryIsGroupedByDayNewestFirstAndOpensAnEntry()
     {
         var now = DateTimeOffset.Now;
@@ -91,7 +91,7 @@ public class DesktopScreensTests
         WaitUntil(() => main.ViewModel.Clips.Contains("https://today.example/latest"));
     }
 
-    [AvaloniaFact] // D9: no entries
+    [AvaloniaFact] // no entries
     public void EmptyHistoryShowsTheEmptyState()
     {
         var history = new BrowserHistoryWindow(Main(_ => { }).ViewModel);
@@ -100,7 +100,7 @@ public class DesktopScreensTests
         Assert.Equal("No browser history yet.", history.SummaryTextBlock.Text);
     }
 
-    [AvaloniaFact] // D10
+    [AvaloniaFact]
     public async Task CountdownCountsFromSixtyAndNowOrCancelClose()
     {
         var main = Main(_ => { });
@@ -118,7 +118,7 @@ public class DesktopScreensTests
         Assert.False(await result);
     }
 
-    [AvaloniaFact] // D10: a countdown that runs out closes with true
+    [AvaloniaFact] // a countdown that runs out closes with true
     public async Task CountdownThatRunsOutClosesWithTrue()
     {
         var countdown = new AfterQueueCountdownWindow();
@@ -130,7 +130,7 @@ public class DesktopScreensTests
         Assert.True(await result);
     }
 
-    [AvaloniaFact] // L81: an image is decoded and shrunk to the size asked, never enlarged
+    [AvaloniaFact] // an image is decoded and shrunk to the size asked, never enlarged
     public void BitmapLoader_ShrinksAnImage()
     {
         using var source = new SkiaSharp.SKBitmap(400, 200);
@@ -145,7 +145,7 @@ public class DesktopScreensTests
         Assert.Equal(new Avalonia.PixelSize(400, 200), ClockSkew.BitmapLoader.LoadBitmap(png, 1000).PixelSize);
     }
 
-    [AvaloniaFact] // D12
+    [AvaloniaFact]
     public void StoredThemeAppliesToEachWindow()
     {
         var dark = Main(s => s.DarkTheme = true);

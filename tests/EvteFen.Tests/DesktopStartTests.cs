@@ -6,11 +6,11 @@ using static EvteFen.Tests.DesktopHarness;
 
 namespace EvteFen.Tests;
 
-// D1, D2, D3, D11: the start, the legal-terms gate, the language choice and the error log.
+// The start, the legal-terms gate, the language choice and the error log.
 [Collection("Desktop")]
 public class DesktopStartTests
 {
-    [AvaloniaFact] // D1
+    [AvaloniaFact]
     public void FirstStartShowsTheWelcomeAndAcceptedTermsTheMainWindow()
     {
         Settings(null, acceptedTerms: false);
@@ -23,7 +23,7 @@ public class DesktopStartTests
         Assert.Equal("ja", LocalizationManager.Instance.Language);
     }
 
-    [AvaloniaFact] // D1: terms changed since they were accepted
+    [AvaloniaFact] // terms changed since they were accepted
     public void ChangedTermsAskAgainWithoutTheFirstRunChoice()
     {
         Settings(s => s.AcceptedLegalTermsSha256 = "an older text");
@@ -31,7 +31,7 @@ public class DesktopStartTests
         Assert.Null(welcome.Choice);
     }
 
-    [AvaloniaFact] // D2
+    [AvaloniaFact]
     public void AcceptWithoutServerKeepsTheWindowAndExitEndsWithCodeOne()
     {
         Settings(null, acceptedTerms: false);
@@ -50,7 +50,7 @@ public class DesktopStartTests
         Assert.Equal(1, lifetime.ExitCode);
     }
 
-    [AvaloniaFact] // D2: the activation service's refusal is shown and nothing is recorded
+    [AvaloniaFact] // the activation service's refusal is shown and nothing is recorded
     public void RefusedAcceptanceShowsTheServersMessage()
     {
         using var server = Server(null, null, TimeSpan.Zero);
@@ -64,7 +64,7 @@ public class DesktopStartTests
         Assert.Null(new SettingsService().Load().AcceptedLegalTermsSha256);
     }
 
-    [AvaloniaFact] // D3, and a re-acceptance keeps the language
+    [AvaloniaFact] // a re-acceptance keeps the language
     public void LanguageChoiceIsSavedAppliedAndReplacesTheWindowInPlace()
     {
         Settings(s => { s.AcceptedLegalTermsSha256 = "old"; s.Language = "en"; });
@@ -85,7 +85,7 @@ public class DesktopStartTests
         Assert.Null(second.Choice);
     }
 
-    [AvaloniaFact] // D11
+    [AvaloniaFact]
     public void UnobservedTaskErrorIsLoggedOnOneLine()
     {
         var log = Path.Combine(ConfigHome, "Client", "Logs", "unhandled-exceptions.log");

@@ -6,7 +6,7 @@ using Playlists;
 
 namespace EvteFen.Tests;
 
-// Jobs L27–L48 of the 001 libraries for editing, layout and meetings; the rules they rest on grouped
+// Jobs of the 001 libraries for editing, layout and meetings; the rules they rest on grouped
 // under each job.
 public class EditingLibraryTests
 {
@@ -30,7 +30,7 @@ public class EditingLibraryTests
         return stream;
     }
 
-    [Fact] // L28
+    [Fact]
     public void Envelope_ReadsAWaveAndFindsTheQuietTrimPoint()
     {
         var envelope = Envelope.ReadWave(Wave(4, 1.5, 2.5))!;
@@ -39,7 +39,7 @@ public class EditingLibraryTests
         Assert.Null(Envelope.ReadWave(new MemoryStream("not a wave file at all, not at all"u8.ToArray())));
     }
 
-    [Fact] // L29 (parsing hidden): kept segments around the silences, padded inside the window
+    [Fact] // kept segments around the silences, padded inside the window (parsing hidden)
     public void SilenceTools_KeepsWhatIsNotSilent()
     {
         var kept = SilenceTools.FindNonSilence([new Segment(2, 3), new Segment(5, 5.1)], new Segment(0, 10), 0.5);
@@ -49,7 +49,7 @@ public class EditingLibraryTests
         Assert.Equal([new Segment(0, 10)], SilenceTools.FindNonSilence([new Segment(5, 5.1)], new Segment(0, 10), 0.5));
     }
 
-    [Fact] // L30 (filter text hidden): kept ranges are merged and placed back to back in samples
+    [Fact] // kept ranges are merged and placed back to back in samples (filter text hidden)
     public void FilterBuilder_ComputesSegmentsInSamples()
     {
         var segments = FilterBuilder.ComputeSegments([new Segment(2, 3), new Segment(1, 2), new Segment(5, 6), new Segment(0, 0.5)], 1);
@@ -57,7 +57,7 @@ public class EditingLibraryTests
         Assert.Equal(48, FilterBuilder.ComputeFrames([new FilterBuilder.Segment(0, 10, 0), new FilterBuilder.Segment(20, 30, 10)]).Frame);
     }
 
-    [Fact] // L31 (graph text hidden): a held clip carries the lanes past the picture
+    [Fact] // a held clip carries the lanes past the picture (graph text hidden)
     public void FilterBuilder2_LaneExtentFollowsHeldClips()
     {
         var held = new MediaClip("a.wav", 0, At: 8, In: 0, Out: 5, PlaysOverCuts: true, HoldLastFrame: true);
@@ -67,7 +67,7 @@ public class EditingLibraryTests
         Assert.Equal(10, plain);
     }
 
-    [Fact] // L33 (labels hidden): captions fade in and out over a third of their length, at most 0.3 s
+    [Fact] // captions fade in and out over a third of their length, at most 0.3 s (labels hidden)
     public void CaptionBuilder_FadesCaptions()
     {
         Assert.Equal(0.2, CaptionBuilder.FadeDuration(CaptionBuilder.MotionBlur, 0.6), 6);
@@ -77,7 +77,7 @@ public class EditingLibraryTests
         Assert.Equal((0.0, 0.0), CaptionBuilder.FadeWeights(CaptionBuilder.MotionBlur, 10, 13, 13));
     }
 
-    [Fact] // L38 (filter text hidden): values are clamped and rounded, and near-neutral counts as neutral
+    [Fact] // values are clamped and rounded, and near-neutral counts as neutral (filter text hidden)
     public void ColorAdjustment_ClampsAndRounds()
     {
         Assert.Equal(new ColorAdjustment(1, 0, 3, -0.123), new ColorAdjustment(2, -1, 5, -0.12345).Rounded());
@@ -85,7 +85,7 @@ public class EditingLibraryTests
         Assert.False(new ColorAdjustment(Warmth: 0.001).IsNeutral);
     }
 
-    [Fact] // L34
+    [Fact]
     public void CueBuilder_GlidesTowardsThePointer()
     {
         var segment = new ZoomSegment(0, 10, 2, []);
@@ -97,7 +97,7 @@ public class EditingLibraryTests
         Assert.Same(segment, CueBuilder.BuildGlidePath(segment, [(20, 0.5, 0.5)]));
     }
 
-    [Fact] // L35
+    [Fact]
     public void SyncPlanner_PlansPictureAndSoundLengths()
     {
         var hold = SyncPlanner.CreatePlan(10, 14, LongerSoundPolicy.HoldLastFrame, default);
@@ -110,7 +110,7 @@ public class EditingLibraryTests
         Assert.Equal(10, SyncPlanner.CreatePlan(10, double.NaN, default, default).SoundSeconds);
     }
 
-    [Fact] // L36
+    [Fact]
     public void MarkCalculator_SplitsAndNamesParts()
     {
         Assert.Equal([3.0, 6.0], MarkCalculator.MarksEvery(10, 3));
@@ -120,7 +120,7 @@ public class EditingLibraryTests
         Assert.Equal(199, MarkCalculator.MarksEvery(1000, 1).Count);
     }
 
-    [Fact] // L37 (labels hidden): the FLAC header gives the block size
+    [Fact] // the FLAC header gives the block size (labels hidden)
     public void PrerollPlan_ReadsTheFlacBlockSize()
     {
         byte[] header = [(byte)'f', (byte)'L', (byte)'a', (byte)'C', 0x80, 0, 0, 34, 0x10, 0x00, 0x10, 0x00];
@@ -130,7 +130,7 @@ public class EditingLibraryTests
         Assert.Equal(new ShiftedPlan(2, 0, 0, false), PrerollPlan.Same.WithShift(2));
     }
 
-    [Fact] // L39
+    [Fact]
     public void ShapeLayouts_CentresTheBlockInsideTheBorder()
     {
         var layout = ShapeLayouts.ComputeLayout(FrameStyle.Default with { Padding = 0.06 }, 1000, 600, 16d / 9);
@@ -138,7 +138,7 @@ public class EditingLibraryTests
         Assert.Equal(1000 - layout.Width - layout.X, layout.X);
     }
 
-    [Fact] // L41
+    [Fact]
     public void AudioTiming_TicksAndSamples()
     {
         var timing = new AudioTiming(48000, 90, FrameSamples: 1024);
@@ -146,7 +146,7 @@ public class EditingLibraryTests
         Assert.Equal(0, new AudioTiming(48000).ToSampleOffset(-1));
     }
 
-    [Fact] // L43, L44: a briefing parsed from JSON gives chapters; tasks are de-duplicated
+    [Fact] // a briefing parsed from JSON gives chapters; tasks are de-duplicated
     public void MeetingParser_AndChapterBuilder()
     {
         var briefing = MeetingParser.ParseBriefing("""
@@ -168,7 +168,7 @@ public class EditingLibraryTests
         Assert.Single(ChapterBuilder.DistinctTasks(briefing.Tasks, 5));
     }
 
-    [Fact] // L46
+    [Fact]
     public void PseudoLocalizer_AccentsAndKeepsPlaceholders()
     {
         var text = PseudoLocalizer.Pseudolocalize("Save {0} files");
@@ -178,7 +178,7 @@ public class EditingLibraryTests
         Assert.Equal(" ", PseudoLocalizer.Pseudolocalize(" "));
     }
 
-    [Fact] // L47 (JSON keys hidden): a body that is no JSON comes back as the error, cut to 200 characters
+    [Fact] // a body that is no JSON comes back as the error, cut to 200 characters (JSON keys hidden)
     public void SdCppApi_ErrorMessageFromAPlainBody()
     {
         Assert.Equal("model not loaded", SdCppApi.ExtractErrorMessage("model not loaded"));
@@ -186,7 +186,7 @@ public class EditingLibraryTests
         Assert.Null(SdCppApi.ReadRootString("not json"));
     }
 
-    [Fact] // L48
+    [Fact]
     public void ModelCatalog_ListsModelsByInputAndResidency()
     {
         Assert.Equal([ModelCatalog.QwenImageEditId], ModelCatalog.FilterByInputKind(pictures: true).Select(m => m.Id).Where(id => id == ModelCatalog.QwenImageEditId));
@@ -197,7 +197,7 @@ public class EditingLibraryTests
         Assert.False(new ResidencyPlan(SourceKind.Option2, "r", true, false).Runs);
     }
 
-    [Fact] // L32
+    [Fact]
     public void ClipSequence_JoinsClipsWithTransitions()
     {
         var sequence = new ClipSequence([("a", new FrameSpan(0, 60, 30)), ("b", new FrameSpan(0, 90, 30))], [(0, 0)], 30);

@@ -6,10 +6,10 @@ using Playlists;
 
 namespace EvteFen.Tests;
 
-// One short test a job of the 001 libraries (shared/JOBS.md, L-numbers), then the rules they rest on.
+// One short test a job of the 001 libraries, then the rules they rest on.
 public class LibraryTests
 {
-    [Fact] // L6
+    [Fact]
     public void OpenerTracker_FlagsLeavingTheSiteOnlyInsideTheTimeout()
     {
         var tracker = new OpenerTracker();
@@ -22,7 +22,7 @@ public class LibraryTests
         Assert.False(tracker.IsUnexpectedNavigation("tab", new Uri("https://evil.example/"), now.AddSeconds(3)));
     }
 
-    [Fact] // L8
+    [Fact]
     public void QualityParser_ReadsHeightFromItagAndSummarises()
     {
         var info = QualityParser.ParseQualityInfo("https://video.example/play?itag=137&height=720");
@@ -32,7 +32,7 @@ public class LibraryTests
         Assert.Equal(1080, QualityParser.ParseQualityInfo("https://video.example/play?width=1920&height=1080").VideoHeight);
     }
 
-    [Fact] // L18
+    [Fact]
     public void UrlClassifier_KnowsTikTokHostsAndRootPages()
     {
         Assert.True(UrlClassifier.IsKnownHost("www.tiktok.com."));
@@ -47,7 +47,7 @@ public class LibraryTests
         Assert.False(RootLinkMatcher.IsRootPage(new Uri("https://discord/")));
     }
 
-    [Fact] // L21
+    [Fact]
     public void AudioResampling_HalvesTheLengthAtRatioTwo()
     {
         var stretch = new AudioResampling(1, 2.0);
@@ -66,7 +66,7 @@ public class LibraryTests
         Assert.Throws<ArgumentOutOfRangeException>(() => new AudioResampling(1, 8.0));
     }
 
-    [Fact] // L26
+    [Fact]
     public void ZoomPlanner_ClampsWindowAndRampsInAndOut()
     {
         var segment = ZoomPlanner.NormalizeSegment(new ZoomSegment(9.8, 9.9, 9, []), 10);
@@ -76,7 +76,7 @@ public class LibraryTests
         Assert.Null(ZoomPlanner.BuildKeyframes([], 10));
     }
 
-    [Fact] // L27
+    [Fact]
     public void BitrateCalculator_SplitsTheBudget()
     {
         Assert.Equal(new EncodeSettings(704, 64, 720), BitrateCalculator.VideoSettings(10_000_000, 100, null));
@@ -85,7 +85,7 @@ public class LibraryTests
         Assert.Equal(760, BitrateCalculator.ScaleBitrate(1000, 8_000_000, 10_000_000));
     }
 
-    [Fact] // L55
+    [Fact]
     public void PlainNamesAndHttpAddresses()
     {
         Assert.True(PlainNameValidator.IsPlainName("notes.txt"));
@@ -95,7 +95,7 @@ public class LibraryTests
         Assert.False(HttpUris.IsHttpUri(new Uri("relative", UriKind.Relative)));
     }
 
-    [Fact] // L65
+    [Fact]
     public void VersionComparer_OrdersDottedAndPreReleaseVersions()
     {
         Assert.True(VersionComparer.IsNewerThan("1.2.10", "1.2.9"));

@@ -7,14 +7,14 @@ using App.Styling;
 
 namespace EvteFen.Tests;
 
-// Jobs L49–L76 of the 001 libraries for model fit, subtitles, remote overlays and streams, and media
+// Jobs of the 001 libraries for model fit, subtitles, remote overlays and streams, and media
 // files; the rules they rest on grouped under each job.
 public class MediaLibraryTests
 {
     private static TranscriptSegment Cue(double start, double end, string text) =>
         new(TimeSpan.FromSeconds(start), TimeSpan.FromSeconds(end), text);
 
-    [Fact] // L50 (detection substrings hidden): memory decides the verdict and disk space the download
+    [Fact] // memory decides the verdict and disk space the download (detection substrings hidden)
     public void ModelFitEstimator_JudgesMemoryAndDisk()
     {
         var model = new ModelInfo("m", Level.Option0, "Model", "", "", "m.bin", 1_000_000_000, "", "", "", "", "", "", false, 3, 1, 4_000_000_000L);
@@ -31,7 +31,7 @@ public class MediaLibraryTests
         Assert.Equal(TimeSpan.FromMinutes(12.25), ModelFitEstimator.EstimateTotalTime(null!, model, 5000, TimeSpan.FromHours(1), roomy, benchmark));
     }
 
-    [Fact] // L52 (parse hidden): SRT and WebVTT are written with their own time formats
+    [Fact] // SRT and WebVTT are written with their own time formats (parse hidden)
     public void SubtitleConverter_WritesSrtAndWebVtt()
     {
         var srt = SubtitleConverter.ToSrt([Cue(1.5, 3, "Hello"), Cue(3661.25, 3662, "World")]);
@@ -43,7 +43,7 @@ public class MediaLibraryTests
         Assert.Contains("\na &lt; b &amp; <i>c</i>\n", SubtitleConverter.ToWebVtt([Cue(0, 1, "a < b & <I>c</i>")], "n"));
     }
 
-    [Fact] // L53 (prompts hidden): lines are batched in order and each batch stays within its limits
+    [Fact] // lines are batched in order and each batch stays within its limits (prompts hidden)
     public void SubtitleTranslator_SplitsIntoBatches()
     {
         var records = Enumerable.Range(0, 10).Select(i => Cue(i, i + 1, "line " + i)).ToList();
@@ -53,7 +53,7 @@ public class MediaLibraryTests
         Assert.Throws<ArgumentOutOfRangeException>(() => SubtitleTranslator.SplitIntoBatches(records, maxLines: 0));
     }
 
-    [Fact] // L54
+    [Fact]
     public void TextSearch_FindsWordsInCues()
     {
         var index = TextSearch.BuildIndex([Cue(0, 2, "The quick brown fox"), Cue(2, 4, "jumps over the LAZY dog"), Cue(4, 6, "Café au lait")]);
@@ -65,7 +65,7 @@ public class MediaLibraryTests
         Assert.Equal(string.Empty, TextSearch.NormalizeQuery("A"));
     }
 
-    [Fact] // L57: label ranges meet halfway between close starts and pad wider gaps
+    [Fact] // label ranges meet halfway between close starts and pad wider gaps
     public void LabelSpacing_SpreadsLabelRanges()
     {
         var (starts, ends) = LabelSpacing.SpreadPositions([1.0, 1.3, 3.0], 0, 10)!.Value;
@@ -75,7 +75,7 @@ public class MediaLibraryTests
         Assert.Null(LabelSpacing.SpreadPositions([1.0, -2], 0, 10));
     }
 
-    [Fact] // L58
+    [Fact]
     public void LayoutCalculator_PlacesTheOverlay()
     {
         var side = LayoutCalculator.BuildLayout(1920, 1080, new Config { Layout = LayoutKind.SideColumn, Name = true, Chat = true });
@@ -91,7 +91,7 @@ public class MediaLibraryTests
         Assert.Null(LayoutMath.MapToNormalized(-5, 5, (0, 0, 100, 100)));
     }
 
-    [Fact] // L61
+    [Fact]
     public void TransportStreamParsing_UnitsAndPackets()
     {
         var nal = new NalUnitBuffer();
@@ -125,7 +125,7 @@ public class MediaLibraryTests
         Assert.Equal(0, TransportStreamParser.GetPid(packetBytes));
     }
 
-    [Fact] // L60 (ingest URLs hidden): quality steps and stream keys
+    [Fact] // quality steps and stream keys (ingest URLs hidden)
     public void StreamTargets_QualityStepsAndKeys()
     {
         Assert.Equal(new VideoQuality(720, 30, 3000), StreamTargets.GetQuality(-1));
@@ -135,7 +135,7 @@ public class MediaLibraryTests
         Assert.False(StreamTargets.IsValidStreamKey("has spaces in it"));
     }
 
-    [Fact] // L62: a sealed file reads back, and a changed block or another path is refused
+    [Fact] // a sealed file reads back, and a changed block or another path is refused
     public void SealedFile_RoundTripAndTamper()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -168,7 +168,7 @@ public class MediaLibraryTests
         Assert.Equal(plain[5] ^ 1, unchecked_.ReadByte());
     }
 
-    [Fact] // L65: the whisper model header gives its size rank
+    [Fact] // the whisper model header gives its size rank
     public void WaveHeader_ReadsTheModelSize()
     {
         var header = new byte[44];
@@ -180,7 +180,7 @@ public class MediaLibraryTests
         Assert.Equal(Rank.Option9, WaveHeader.ResolveFormat(51866, 1280, 32, 128));
     }
 
-    [Fact] // L67, L68
+    [Fact]
     public void Transitions_AndFrameSpans()
     {
         var span = FrameSpan.Create(start: 1, duration: 2, end: null, rate: 25);
@@ -196,7 +196,7 @@ public class MediaLibraryTests
         Assert.Equal(4 - 0.48, Transition.GetEffectiveDuration(clips, overlap), 6);
     }
 
-    [Fact] // L66 (filter text hidden): keyframes are interpolated and held at the ends
+    [Fact] // keyframes are interpolated and held at the ends (filter text hidden)
     public void KeyframeFilters_SampleBetweenKeys()
     {
         Keyframe[] keys = [new(3, Dx: 40, Scale: 2), new(1, Dx: 0)];
@@ -205,7 +205,7 @@ public class MediaLibraryTests
         Assert.Equal(new Keyframe(2), KeyframeFilters.Sample([], 2) with { Dx = 0, Dy = 0 });
     }
 
-    [Fact] // L69
+    [Fact]
     public void FrameGrid_AndSegmentMath()
     {
         var grid = FrameGrid.Create(0, 25)!.Value;
@@ -216,7 +216,7 @@ public class MediaLibraryTests
         Assert.Equal(3, kept, 6);
     }
 
-    [Fact] // L71 (box names partly hidden): what can't be joined says why, and leaves no output
+    [Fact] // what can't be joined says why, and leaves no output (box names partly hidden)
     public void Mp4Merger_RefusesWhatItCannotJoin()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -230,7 +230,7 @@ public class MediaLibraryTests
         Assert.False(File.Exists(output));
     }
 
-    [Fact] // L72
+    [Fact]
     public void Matroska_TrackDurationsAreRead()
     {
         byte[] file =
@@ -244,7 +244,7 @@ public class MediaLibraryTests
         Assert.Null(TrackReader.ReadTrackDurations([1, 2, 3]));
     }
 
-    [Fact] // L73
+    [Fact]
     public void ModelSelector_PlacesModelsByGraphicsMemory()
     {
         var model = ModelCatalog.FindById(ModelCatalog.ZImageTurboId)!;
@@ -256,7 +256,7 @@ public class MediaLibraryTests
         Assert.Null(ModelSelector.SelectModel(big with { GpuMemoryBytes = 1L << 30 }, false, true));
     }
 
-    [Fact] // L63, L74, L75 (their texts hidden): what runs on the input alone
+    [Fact] // what runs on the input alone (their texts hidden)
     public void PasswordPromptAndFileNameRules()
     {
         Assert.Equal(3, PasswordStrength.CountTextElements("ab\U0001F44D"));
@@ -265,7 +265,7 @@ public class MediaLibraryTests
         Assert.Equal(["name", "index"], FileNameTemplates.GetPlaceholderNames("{name}-{index}"));
     }
 
-    [Fact] // L76
+    [Fact]
     public void ImageSizes_SnapToSixteen()
     {
         Assert.Equal((1360, 768), ImageSizes.GetDimensionsForRatio(16d / 9, 1048576));

@@ -10,10 +10,10 @@ using App.Styling;
 
 namespace EvteFen.Tests;
 
-// Jobs of the 002 and 003 libraries (shared/JOBS.md, L77–L87).
+// Jobs of the 002 and 003 libraries.
 public class RuntimeTests
 {
-    [Fact] // L78
+    [Fact]
     public void TokenHelper_NonceAndTolerance()
     {
         var nonce = TokenHelper.CreateNonce();
@@ -23,7 +23,7 @@ public class RuntimeTests
         Assert.False(TokenHelper.IsWithinTolerance(DateTimeOffset.UtcNow.AddMinutes(-11)));
     }
 
-    [Fact] // L77: a reading is wrong from five minutes either way, or outside the certificate
+    [Fact] // a reading is wrong from five minutes either way, or outside the certificate
     public void ClockStatus_IsWrongFromFiveMinutes()
     {
         var now = DateTimeOffset.UtcNow;
@@ -33,7 +33,7 @@ public class RuntimeTests
         Assert.True(new ClockStatus(null, now, null, true).IsWrong);
     }
 
-    [Fact] // L79: playlist links are recognised, and yt-dlp's first address is the redirect
+    [Fact] // playlist links are recognised, and yt-dlp's first address is the redirect
     public async Task PlaylistExtractor_ChecksLinksAndResolvesThroughYtDlp()
     {
         Assert.True(PlaylistExtractor.IsSupportedUrl(" https://www.youtube.com/watch?v=x "));
@@ -59,14 +59,14 @@ public class RuntimeTests
         }
     }
 
-    [Fact] // L80
+    [Fact]
     public void SequenceFormatter_LayoutDurationIsTheSequenceLength()
     {
         var layout = new ClipSequence([("a", new FrameSpan(0, 40, 20)), ("b", new FrameSpan(0, 60, 20))], [(0, 0)], 20);
         Assert.Equal(TimeSpan.FromSeconds(5), SequenceFormatter.LayoutDuration(new SequenceRenderRequest(layout)));
     }
 
-    [Fact] // L82: keys are derived, sealed bytes and JSON come back, and another purpose or key is refused
+    [Fact] // keys are derived, sealed bytes and JSON come back, and another purpose or key is refused
     public void Sealing_SealsAndUnseals()
     {
         var keys = Sealing.DeriveKeys("Ｂob ", "secret");
@@ -83,7 +83,7 @@ public class RuntimeTests
         Assert.Equal(Sealing.ComputeDigest("x"), Sealing.ComputeDigest("x"));
     }
 
-    [Fact] // L83
+    [Fact]
     public void RecordingModels_PictureAndCapabilities()
     {
         var settings = new RecordingSettings(RecordingSource.CameraOnly, "", "", "", "", 0, 0, 0, 0, false, 720, 30,
@@ -97,7 +97,7 @@ public class RuntimeTests
         Assert.Equal((2, 2, 8, true), (frame.Width, frame.Height, frame.Stride, frame.IsCamera));
     }
 
-    [Fact] // L84: a WAV tone fed to the player on LibVLC reaches the playing state
+    [Fact] // a WAV tone fed to the player on LibVLC reaches the playing state
     public async Task VlcPlayer_PlaysAFedStream()
     {
         using var player = new Capture2.VlcPlayer();
@@ -118,7 +118,7 @@ public class RuntimeTests
         Assert.Equal(LibVLCSharp.Shared.VLCState.Playing, vlc.State);
     }
 
-    [Fact] // L85: a file that grows is copied into the FIFO, to its end after Close
+    [Fact] // a file that grows is copied into the FIFO, to its end after Close
     public async Task NamedPipe_CopiesAGrowingFileIntoAFifo()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -136,7 +136,7 @@ public class RuntimeTests
         Assert.Equal([1, 2, 3, 4, 5], await reading.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
-    [Fact] // L86: a bundled tool wins over one on the search path, and a missing one is not found
+    [Fact] // a bundled tool wins over one on the search path, and a missing one is not found
     public void ExternalToolLocator_FindsBundledAndInstalledTools()
     {
         var locator = new ExternalToolLocator();
@@ -155,7 +155,7 @@ public class RuntimeTests
         Assert.Equal(bundled, given);
     }
 
-    [Fact] // L87
+    [Fact]
     public void ProcessSignals_StopsAndResumesAChild()
     {
         using var child = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false })!;

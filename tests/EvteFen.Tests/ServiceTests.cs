@@ -7,13 +7,13 @@ using EvteFen.RemoteService;
 
 namespace EvteFen.Tests;
 
-// The remote-access service's logic that runs without Windows (S2–S8 follow the code on Windows).
+// The remote-access service's logic that runs without Windows (the rest follows the code on Windows).
 [Collection("Service")]
 public class ServiceTests
 {
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
 
-    [Fact] // S2–S8: the JSON-line answers and the fields read from requests
+    [Fact] // the JSON-line answers and the fields read from requests
     public void Wire_AnswersAndFields()
     {
         Assert.Equal("""{"ok":false,"why":"bad-request"}""", Wire.Refused("bad-request"));
@@ -28,7 +28,7 @@ public class ServiceTests
         Assert.Equal(7, Wire.Number(request, "missing", 7));
     }
 
-    [Fact] // S8: an update request naming anything but the two programs by full path is refused before any check
+    [Fact] // an update request naming anything but the two programs by full path is refused before any check
     public async Task ServiceUpdate_RefusesBadPathsAndAnUnsignedService()
     {
         async Task<string> Ask(string path, string app) =>
@@ -62,7 +62,7 @@ public class ServiceTests
         }
     }
 
-    [Fact] // S6: an honest client proves the password and its input; a wrong password, a replay or a changed input is refused
+    [Fact] // an honest client proves the password and its input; a wrong password, a replay or a changed input is refused
     public void UacGate_ProofExchange()
     {
         var salt = RandomNumberGenerator.GetBytes(16);
@@ -102,7 +102,7 @@ public class ServiceTests
         Assert.Equal(Wire.Refused("uac-not-enrolled"), new UacGate().Pake(Json("""{ "A": "02" }""")));
     }
 
-    [Fact] // S8: the media helper is read out of the desktop app's single-file bundle, compressed or not
+    [Fact] // the media helper is read out of the desktop app's single-file bundle, compressed or not
     public void BundleFile_CopiesAnEntryOutOfABundle()
     {
         byte[] plain = Encoding.UTF8.GetBytes("plain payload");
@@ -134,7 +134,7 @@ public class ServiceTests
         Assert.False(BundleFile.TryCopy(new MemoryStream(new byte[5000]), "plain.txt", Path.Combine(folder, "none.txt")));
     }
 
-    [Fact] // S1, S5: the service log and the log of refused input take one line each
+    [Fact] // the service log and the log of refused input take one line each
     public void Logs_WriteOneLineEach()
     {
         File.Delete(InputLog.FilePath);

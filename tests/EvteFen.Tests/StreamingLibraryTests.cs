@@ -7,13 +7,13 @@ using Playlists2;
 
 namespace EvteFen.Tests;
 
-// Jobs L1–L26 of the 001 libraries that detect, classify and follow streams (AdFilter, Playlists,
+// Jobs of the 001 libraries that detect, classify and follow streams (AdFilter, Playlists,
 // Playlists2, Streaming); the rules they rest on are grouped under each job.
 public class StreamingLibraryTests
 {
     private static readonly DateTimeOffset T0 = new(2026, 12, 1, 12, 0, 0, TimeSpan.Zero);
 
-    [Fact] // L1 (hidden separators): comments and blank lines never become rules
+    [Fact] // comments and blank lines never become rules (hidden separators)
     public void FilterListParser_SkipsCommentsAndHeaders()
     {
         var list = FilterListParser.ParseList("test", "! comment\n[Adblock Plus 2.0]\n\n   \n");
@@ -22,7 +22,7 @@ public class StreamingLibraryTests
         Assert.Equal(0, list.SkippedRules);
     }
 
-    [Fact] // L5 (hidden JSON keys): the rule cap writes no more entries than allowed and counts the rest
+    [Fact] // the rule cap writes no more entries than allowed and counts the rest (hidden JSON keys)
     public void RuleConverter_StopsAtTheRuleCap()
     {
         var rules = FilterListParser.ParseList("l", "||ads.example^\n@@||ads.example/ok^\n/banner/*\n").NetworkFilters;
@@ -32,7 +32,7 @@ public class StreamingLibraryTests
         Assert.Equal(0, RuleConverter.ConvertToJson([], default).RuleCount);
     }
 
-    [Fact] // L7
+    [Fact]
     public void StreamDetector_TakesManifestsAndRefusesSegmentsAdsAndSmallFiles()
     {
         var rules = StreamDetectionRules.Default;
@@ -56,7 +56,7 @@ public class StreamingLibraryTests
         Assert.False(StreamDetector.IsAdUrl("https://x.example/media_1/chunk-3.m4a", 3 * 1024 * 1024));
     }
 
-    [Fact] // L9: VOD or Live from a playlist with and without #EXT-X-ENDLIST
+    [Fact] // VOD or Live from a playlist with and without #EXT-X-ENDLIST
     public void HlsPlaylist_ParseAndDecideVodOrLive()
     {
         var vod = HlsPlaylist.Parse("#EXTM3U\n#EXT-X-TARGETDURATION:6\n#EXT-X-MEDIA-SEQUENCE:0\n#EXTINF:6.0,\na.ts\n#EXTINF:0,\nb.ts\n#EXTINF:4.5,\nc.ts\n#EXT-X-ENDLIST\n", T0)!;
@@ -74,7 +74,7 @@ public class StreamingLibraryTests
         Assert.False(StreamClassification.AreDurationsClose(TimeSpan.FromSeconds(100), TimeSpan.FromSeconds(110)));
     }
 
-    [Fact] // L10, L11: the element's own source decides; the sticky source survives an indecisive evaluation
+    [Fact] // the element's own source decides; the sticky source survives an indecisive evaluation
     public void SourceMatcher_AndStickySelector()
     {
         StreamCandidate Candidate(string key, string url) => new(key, url, null!);
@@ -105,7 +105,7 @@ public class StreamingLibraryTests
         Assert.False(sticky.IsSticky("b"));
     }
 
-    [Fact] // L13
+    [Fact]
     public void PlaybackSnapshot_ParsesAReportAndDropsBadFields()
     {
         var report = PlaybackSnapshot.FromJson(JsonDocument.Parse("""
@@ -126,7 +126,7 @@ public class StreamingLibraryTests
         Assert.Equal("abcd", PlaybackSnapshot.LimitLength("abcdef", 4));
     }
 
-    [Fact] // L12
+    [Fact]
     public void PlaybackTracker_FollowsTheMainElementPlaying()
     {
         var tracker = new PlaybackTracker();
@@ -141,7 +141,7 @@ public class StreamingLibraryTests
         Assert.True(stopped.ContentPlayingStopped);
     }
 
-    [Fact] // L14
+    [Fact]
     public void StreamPlaylist_ReadsAndCachesPlaylistReads()
     {
         StreamPlaylist Read(string json) => StreamPlaylist.FromJsonElement(JsonDocument.Parse(json).RootElement);
@@ -164,7 +164,7 @@ public class StreamingLibraryTests
         Assert.Equal("https://v.example/m.m3u8", cache.Snapshot().Single().MasterUrl);
     }
 
-    [Fact] // L15: lifecycle and duration are taken over inside a related group; a conflict is refused
+    [Fact] // lifecycle and duration are taken over inside a related group; a conflict is refused
     public void PlaylistRelator_FillsLifecycleAndDurationAcrossAGroup()
     {
         var page = new StreamPageListing("https://v.example/m.m3u8", ["https://v.example/720.m3u8", "https://v.example/480.m3u8"]);
@@ -185,7 +185,7 @@ public class StreamingLibraryTests
         Assert.Same(StreamSourceIdentityResult.None, PlaylistRelator.Resolve([], null!));
     }
 
-    [Fact] // L16
+    [Fact]
     public void LoadTracker_CountsPageAndEngineLoadsPerFolder()
     {
         var tracker = new LoadTracker();
@@ -199,14 +199,14 @@ public class StreamingLibraryTests
         Assert.Equal(0, tracker.FolderCount);
     }
 
-    [Fact] // L17 (patterns hidden): links are read and labelled on their input alone
+    [Fact] // links are read and labelled on their input alone (patterns hidden)
     public void UrlParser_ReadsLinksAndShortLabels()
     {
         Assert.Equal("tiktok.com", UrlParser.ParseLink("https://www.tiktok.com/@x/video/123")!.SiteName);
         Assert.Equal("example.com/a/very/long/path/\u2026", UrlParser.ToShortLabel(new Uri("https://www.example.com/a/very/long/path/that/goes/on"), 30));
     }
 
-    [Fact] // L20
+    [Fact]
     public void LocalAddressChecker_KnowsPrivateAndLocalHosts()
     {
         Assert.True(LocalAddressChecker.IsPrivateUri(new Uri("http://10.1.2.3/")));
@@ -217,7 +217,7 @@ public class StreamingLibraryTests
         Assert.False(LocalAddressChecker.IsPrivateUri(new Uri("https://93.184.216.34/")));
     }
 
-    [Fact] // L22
+    [Fact]
     public void CutPlanner_CutsFillerWords()
     {
         TimedWord[] words = [new(0, 0.5, "So"), new(0.6, 1.0, "umm,"), new(1.1, 1.5, "hello"), new(1.6, 2.0, "m")];
@@ -230,7 +230,7 @@ public class StreamingLibraryTests
         Assert.Equal(2 - CutPlanner.TotalLength(cuts), CutPlanner.TotalLength(CutPlanner.KeepSegments(new Segment(0, 2), cuts, null)!), 6);
     }
 
-    [Fact] // L23
+    [Fact]
     public void TimeMap_MapsPositionsAcrossEdits()
     {
         var map = TimeMap.FromClips([new SampleTriple(0, 5, 0), new SampleTriple(10, 15, 5)], 0);
@@ -241,7 +241,7 @@ public class StreamingLibraryTests
         Assert.Equal(TimeMap.None, TimeMap.FromClips([], 0));
     }
 
-    [Fact] // L25
+    [Fact]
     public void WatermarkFrame_FitsOnTheCanvasAndFormatsTheOverlay()
     {
         var fitted = new WatermarkFrame("logo.png", 0.9, -1, 0.8, 1.5, 1).FitWithin(16d / 9);
