@@ -32,7 +32,7 @@ internal static class UpdateClient
     /// Downloads the package into <paramref name="folder"/>, checks its size and SHA-256, and starts it.
     /// A package that fails the check is deleted and never started.
     /// </summary>
-    public static async Task<InstallResult> InstallAsync(W package, string folder)
+    public static async Task<InstallResult> InstallAsync(UpdatePackage package, string folder)
     {
         var path = Path.Combine(folder, Path.GetFileName(package.FileName));
         try

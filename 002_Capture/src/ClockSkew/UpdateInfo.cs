@@ -36,7 +36,7 @@ public sealed class UpdateInfo
     public string? ReleaseNotes { get; set; }
 
     /// <summary>配布パッケージ</summary>
-    public W? Package { get; set; }
+    public UpdatePackage? Package { get; set; }
 
     /// <summary>確認日時 (UTC)</summary>
     public string? CheckedAtUtc { get; set; }

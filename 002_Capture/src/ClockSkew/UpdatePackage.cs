@@ -1,7 +1,7 @@
 namespace ClockSkew;
 
 /// <summary>配布パッケージ: the update package's address, file name, size and SHA-256.</summary>
-public sealed class W
+public sealed class UpdatePackage
 {
     public string Url { get; set; } = string.Empty;
 
