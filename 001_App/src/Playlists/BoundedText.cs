@@ -4,7 +4,7 @@ namespace Playlists;
 internal static class BoundedText
 {
     /// <summary>The trimmed value; null when it is blank or longer than <paramref name="maxLength"/>.</summary>
-    public static string? A(string? value, int maxLength)
+    public static string? TrimmedOrNull(string? value, int maxLength)
     {
         var trimmed = value?.Trim();
         return string.IsNullOrEmpty(trimmed) || trimmed.Length > maxLength ? null : trimmed;

@@ -8,8 +8,7 @@ using AdFilter;
 using App.Strings;
 using Playlists2;
 using Streaming;
-using S = EvteFen.Core.Models.StreamPlaylistVariant;
-using q = Playlists.BoundedText;
+using EvteFen.Core.Models;
 
 namespace Playlists;
 
@@ -76,7 +75,7 @@ public sealed record StreamPlaylist
 
     public bool Truncated { get; init; }
 
-    public IReadOnlyList<S> Variants { get; init; } = [];
+    public IReadOnlyList<StreamPlaylistVariant> Variants { get; init; } = [];
 
     public string MpdType { get; init; }
 
@@ -112,7 +111,7 @@ public sealed record StreamPlaylist
         }
         // Only "seen" and "page read" are accepted: "seen" marks a DASH entry, and "page read" an
         // HLS one.
-        var url = q.A(ReadString(element, "url"), MaxUrlLength);
+        var url = BoundedText.TrimmedOrNull(ReadString(element, "url"), MaxUrlLength);
         var playlist = ReadString(element, "playlist");
         if (url is null || (playlist != "seen" && playlist != "page read"))
         {
@@ -125,7 +124,7 @@ public sealed record StreamPlaylist
             Url = url,
             IsDash = playlist == "seen",
             IsTopFrame = ReadBool(element, "isTopFrame") ?? false,
-            FrameUrl = q.A(ReadString(element, "frameUrl"), MaxUrlLength),
+            FrameUrl = BoundedText.TrimmedOrNull(ReadString(element, "frameUrl"), MaxUrlLength),
             Channel = channel is "audio" or "video" ? channel : null,
         };
 
@@ -186,7 +185,7 @@ public sealed record StreamPlaylist
     /// </summary>
     public static string NormalizeUrl(string url)
     {
-        var trimmed = q.A(url, MaxUrlLength);
+        var trimmed = BoundedText.TrimmedOrNull(url, MaxUrlLength);
         if (trimmed == null || !Uri.TryCreate(trimmed, UriKind.Absolute, out var uri))
         {
             return null;
@@ -353,14 +352,14 @@ public sealed record StreamPlaylist
             "truncated=" + (Truncated ? "1" : "0"));
     }
 
-    private static IReadOnlyList<S> ParseVariants(JsonElement element)
+    private static IReadOnlyList<StreamPlaylistVariant> ParseVariants(JsonElement element)
     {
         if (!element.TryGetProperty("streams", out var streams) || streams.ValueKind != JsonValueKind.Array)
         {
             return [];
         }
 
-        var variants = new List<S>();
+        var variants = new List<StreamPlaylistVariant>();
         var scanned = 0;
         foreach (var item in streams.EnumerateArray())
         {
@@ -379,7 +378,7 @@ public sealed record StreamPlaylist
             {
                 continue;
             }
-            var url = q.A(ReadString(item, "url"), MaxUrlLength);
+            var url = BoundedText.TrimmedOrNull(ReadString(item, "url"), MaxUrlLength);
             // Duplicate URLs are compared case-insensitively, and the first occurrence wins.
             if (url == null ||
                 variants.Any(variant => string.Equals(variant.Url, url, StringComparison.OrdinalIgnoreCase)))
@@ -387,7 +386,7 @@ public sealed record StreamPlaylist
                 continue;
             }
             var height = ReadNumber(item, "height");
-            variants.Add(new S(
+            variants.Add(new StreamPlaylistVariant(
                 Url: url,
                 Height: height is { } value && double.IsFinite(value) && value >= 1d && value <= MaxVideoHeight
                     ? (int)Math.Round(value)

@@ -5,11 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using App.Meetings;
 using App.Strings;
-using i = App.ModelFit.ModelInfo;
-using J = App.ModelFit.ModelRegistry;
-using K = App.ModelFit.HardwareFacts;
-using L = App.ModelFit.ModelFitResult;
-using l = App.ModelFit.BenchmarkMeasurement;
 
 public static class ModelFitEstimator
 {
@@ -42,7 +37,7 @@ public static class ModelFitEstimator
     private const int MaxCores = 16;
 
     /// <summary>Uses <paramref name="measured"/> for the machine when one spans a comparable benchmark.</summary>
-    public static L EstimateFit(i model, K hardware, System.Collections.Generic.IReadOnlyCollection<l> measured = null)
+    public static ModelFitResult EstimateFit(ModelInfo model, HardwareFacts hardware, System.Collections.Generic.IReadOnlyCollection<BenchmarkMeasurement> measured = null)
     {
         return Evaluate(model, hardware, measured).Fit;
     }
@@ -50,12 +45,12 @@ public static class ModelFitEstimator
     /// <summary>Evaluates every model of <paramref name="kind"/> for <paramref name="hardware"/>, marking the single best one
     /// as recommended. <paramref name="measured"/> overrides the estimate for a model the same hardware has already
     /// been benchmarked on.</summary>
-    public static System.Collections.Generic.IReadOnlyDictionary<string, L> EstimateFitsByKind(Level kind, K hardware, System.Collections.Generic.IReadOnlyCollection<l> measured = null)
+    public static System.Collections.Generic.IReadOnlyDictionary<string, ModelFitResult> EstimateFitsByKind(Level kind, HardwareFacts hardware, System.Collections.Generic.IReadOnlyCollection<BenchmarkMeasurement> measured = null)
     {
         System.ArgumentNullException.ThrowIfNull(hardware, StringTable.StringEntry30());
         System.Collections.Generic.List<FitCandidate> candidates = ModelsOf(kind).Select(model => Evaluate(model, hardware, measured)).ToList();
         FitCandidate best = PickBest(candidates);
-        System.Collections.Generic.Dictionary<string, L> fits = new System.Collections.Generic.Dictionary<string, L>(System.StringComparer.OrdinalIgnoreCase);
+        System.Collections.Generic.Dictionary<string, ModelFitResult> fits = new System.Collections.Generic.Dictionary<string, ModelFitResult>(System.StringComparer.OrdinalIgnoreCase);
         foreach (FitCandidate candidate in candidates)
         {
             // Only the instance chosen by PickBest is relabelled; comparing references keeps a
@@ -68,7 +63,7 @@ public static class ModelFitEstimator
 
     /// <summary>The best model of <paramref name="kind"/> for <paramref name="hardware"/>, or <see langword="null" /> when the
     /// kind has no models.</summary>
-    public static i SelectBestModel(Level kind, K hardware, System.Collections.Generic.IReadOnlyCollection<l> measured = null)
+    public static ModelInfo SelectBestModel(Level kind, HardwareFacts hardware, System.Collections.Generic.IReadOnlyCollection<BenchmarkMeasurement> measured = null)
     {
         System.ArgumentNullException.ThrowIfNull(hardware, StringTable.StringEntry30());
         return PickBest(ModelsOf(kind).Select(model => Evaluate(model, hardware, measured)).ToList())?.Model;
@@ -77,7 +72,7 @@ public static class ModelFitEstimator
     /// <summary>Estimated total time of one run: speech recognition and text processing by audio length,
     /// each with a fixed startup charge. <paramref name="speechModel"/> or <paramref name="textModel"/> may be
     /// <see langword="null" /> to skip that step. Returns <see langword="null" /> when a needed speed is unknown.</summary>
-    public static System.TimeSpan? EstimateTotalTime(i speechModel, i textModel, int inputCharacters, System.TimeSpan audioLength, K hardware, System.Collections.Generic.IReadOnlyCollection<l> measured = null)
+    public static System.TimeSpan? EstimateTotalTime(ModelInfo speechModel, ModelInfo textModel, int inputCharacters, System.TimeSpan audioLength, HardwareFacts hardware, System.Collections.Generic.IReadOnlyCollection<BenchmarkMeasurement> measured = null)
     {
         System.ArgumentNullException.ThrowIfNull(hardware, StringTable.StringEntry30());
         // A zero or negative audio length counts as zero hours, leaving only the fixed charges.
@@ -136,7 +131,7 @@ public static class ModelFitEstimator
     }
 
     /// <summary>Whether <paramref name="model"/> fits in the free disk space on <paramref name="hardware"/> — its size plus a fixed download headroom. Vacuously <see langword="true" /> when free space is unknown.</summary>
-    public static bool HasDiskSpace(i model, K hardware)
+    public static bool HasDiskSpace(ModelInfo model, HardwareFacts hardware)
     {
         System.ArgumentNullException.ThrowIfNull(model, StringTable.StringEntry35());
         System.ArgumentNullException.ThrowIfNull(hardware, StringTable.StringEntry30());
@@ -161,19 +156,19 @@ public static class ModelFitEstimator
     }
 
     /// <summary>One evaluated model: the model, its estimate and how it fits in memory.</summary>
-    private sealed record FitCandidate(i Model, L Fit, MemoryFit Memory);
+    private sealed record FitCandidate(ModelInfo Model, ModelFitResult Fit, MemoryFit Memory);
 
     /// <summary>The catalog's models of the given kind.</summary>
-    private static System.Collections.Generic.IReadOnlyList<i> ModelsOf(Level kind)
+    private static System.Collections.Generic.IReadOnlyList<ModelInfo> ModelsOf(Level kind)
     {
         return kind switch
         {
-            Level.Option0 => J.SpeechModels,
-            Level.Option1 => J.TranslationModels,
-            Level.Option4 => J.LanguageModels,
-            Level.Option2 => new SingleItemList<i>(J.SpeechDetector),
-            Level.Option3 => J.ImageParts,
-            _ => System.Array.Empty<i>(),
+            Level.Option0 => ModelRegistry.SpeechModels,
+            Level.Option1 => ModelRegistry.TranslationModels,
+            Level.Option4 => ModelRegistry.LanguageModels,
+            Level.Option2 => new SingleItemList<ModelInfo>(ModelRegistry.SpeechDetector),
+            Level.Option3 => ModelRegistry.ImageParts,
+            _ => System.Array.Empty<ModelInfo>(),
         };
     }
 
@@ -189,7 +184,7 @@ public static class ModelFitEstimator
     }
 
     /// <summary>Marks <paramref name="candidate"/> as the recommended choice, with a reason that tells whether it fits in memory and runs fast.</summary>
-    private static L MarkRecommended(FitCandidate candidate, K hardware)
+    private static ModelFitResult MarkRecommended(FitCandidate candidate, HardwareFacts hardware)
     {
         // An unknown speed is shown as a zero duration.
         string duration = FormatDuration(System.TimeSpan.FromMinutes(candidate.Fit.MinutesPerHour ?? 0.0));
@@ -213,7 +208,7 @@ public static class ModelFitEstimator
         };
     }
 
-    private static FitCandidate Evaluate(i model, K hardware, System.Collections.Generic.IReadOnlyCollection<l> measured)
+    private static FitCandidate Evaluate(ModelInfo model, HardwareFacts hardware, System.Collections.Generic.IReadOnlyCollection<BenchmarkMeasurement> measured)
     {
         System.ArgumentNullException.ThrowIfNull(model, StringTable.StringEntry35());
         System.ArgumentNullException.ThrowIfNull(hardware, StringTable.StringEntry30());
@@ -221,7 +216,7 @@ public static class ModelFitEstimator
         {
             // A 32-bit process gets the top category with no speed and counts as exceeding memory,
             // so it is never preferred in PickBest.
-            return new FitCandidate(model, new L(Category.Option4, Translator.Translate(StringTable.StringEntry46()), Translator.Translate(StringTable.StringEntry47()), null, false, false), MemoryFit.Exceeds);
+            return new FitCandidate(model, new ModelFitResult(Category.Option4, Translator.Translate(StringTable.StringEntry46()), Translator.Translate(StringTable.StringEntry47()), null, false, false), MemoryFit.Exceeds);
         }
 
         bool usesGpu = UsesGpu(model, hardware);
@@ -229,11 +224,11 @@ public static class ModelFitEstimator
         var (minutesPerHour, isMeasured) = EstimateMinutesPerHour(model, hardware, usesGpu, measured);
         string duration = FormatDuration(System.TimeSpan.FromMinutes(minutesPerHour));
         bool isTranslation = model.Kind == Level.Option1;
-        L fit;
+        ModelFitResult fit;
         if (memory == MemoryFit.Exceeds)
         {
             string totalMemory = FormatBytes(hardware.TotalMemoryBytes);
-            fit = new L(Category.Option3, Translator.Translate(StringTable.StringEntry48()), Translator.Format(StringTable.StringEntry49(), FormatBytes(model.MemoryBytes), totalMemory), minutesPerHour, usesGpu, isMeasured);
+            fit = new ModelFitResult(Category.Option3, Translator.Translate(StringTable.StringEntry48()), Translator.Format(StringTable.StringEntry49(), FormatBytes(model.MemoryBytes), totalMemory), minutesPerHour, usesGpu, isMeasured);
         }
         else
         {
@@ -242,7 +237,7 @@ public static class ModelFitEstimator
             bool isSlow = minutesPerHour > FastMinutesPerHour;
             bool isBorderline = memory == MemoryFit.Borderline;
             string reason = DescribeFit(isTranslation, isMeasured, isBorderline, duration);
-            fit = new L(isSlow || isBorderline ? Category.Option2 : Category.Option1, isSlow ? Translator.Translate(StringTable.StringEntry52()) : isBorderline ? Translator.Translate(StringTable.StringEntry51()) : Translator.Translate(StringTable.StringEntry50()), reason, minutesPerHour, usesGpu, isMeasured);
+            fit = new ModelFitResult(isSlow || isBorderline ? Category.Option2 : Category.Option1, isSlow ? Translator.Translate(StringTable.StringEntry52()) : isBorderline ? Translator.Translate(StringTable.StringEntry51()) : Translator.Translate(StringTable.StringEntry50()), reason, minutesPerHour, usesGpu, isMeasured);
         }
 
         return new FitCandidate(model, fit, memory);
@@ -264,31 +259,31 @@ public static class ModelFitEstimator
         return reason;
     }
 
-    private static bool HasGpuBlockingOs(K hardware)
+    private static bool HasGpuBlockingOs(HardwareFacts hardware)
     {
         string system = hardware.OperatingSystem ?? string.Empty;
         return system.Contains(StringTable.StringEntry61(), System.StringComparison.OrdinalIgnoreCase) || system.Contains(StringTable.StringEntry62(), System.StringComparison.OrdinalIgnoreCase) || system.Contains(StringTable.StringEntry63(), System.StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool HasArmArchitecture(K hardware)
+    private static bool HasArmArchitecture(HardwareFacts hardware)
     {
         string architecture = hardware.Architecture ?? string.Empty;
         return architecture.Contains(StringTable.StringEntry64(), System.StringComparison.OrdinalIgnoreCase) || architecture.Contains(StringTable.StringEntry65(), System.StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool HasGpuCapableArchitecture(K hardware)
+    private static bool HasGpuCapableArchitecture(HardwareFacts hardware)
     {
         string architecture = hardware.Architecture ?? string.Empty;
         return architecture.Contains(StringTable.StringEntry66(), System.StringComparison.OrdinalIgnoreCase) || architecture.Contains(StringTable.StringEntry67(), System.StringComparison.OrdinalIgnoreCase) || architecture.Contains(StringTable.StringEntry68(), System.StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>A usable GPU of kind <see cref="Status.Option1"/> on a native (not translated) ARM architecture.</summary>
-    private static bool UsesNativeArmGpu(K hardware)
+    private static bool UsesNativeArmGpu(HardwareFacts hardware)
     {
         return hardware.GpuUsable && hardware.GpuKind == Status.Option1 && !hardware.IsTranslated && HasArmArchitecture(hardware);
     }
 
-    private static bool UsesGpu(i model, K hardware)
+    private static bool UsesGpu(ModelInfo model, HardwareFacts hardware)
     {
         if (!hardware.GpuUsable || model.Kind == Level.Option2)
         {
@@ -330,13 +325,13 @@ public static class ModelFitEstimator
     }
 
     /// <summary>True when <paramref name="hardware"/> has a usable GPU of a kind other than <see cref="Status.Option0"/> or <see cref="Status.Option4"/>.</summary>
-    public static bool HasUsableGpu(K hardware)
+    public static bool HasUsableGpu(HardwareFacts hardware)
     {
         System.ArgumentNullException.ThrowIfNull(hardware, StringTable.StringEntry30());
         return hardware.GpuUsable && hardware.GpuKind is not (Status.Option0 or Status.Option4);
     }
 
-    private static MemoryFit AssessMemory(i model, K hardware, bool usesGpu)
+    private static MemoryFit AssessMemory(ModelInfo model, HardwareFacts hardware, bool usesGpu)
     {
         bool fitsInGpu = usesGpu && hardware.GpuMemoryBytes > 0 && model.MemoryBytes <= hardware.GpuMemoryBytes - GpuMemoryReserveBytes;
         // Unknown system memory counts as fitting, as does a model that fits in GPU memory after
@@ -358,13 +353,13 @@ public static class ModelFitEstimator
 
     /// <summary>Returns minutes of processing per hour of audio and whether the figure is a benchmark of this very model,
     /// rather than scaled from the nearest benchmarked model of the same kind or taken from the baseline.</summary>
-    private static System.ValueTuple<double, bool> EstimateMinutesPerHour(i model, K hardware, bool usesGpu, System.Collections.Generic.IReadOnlyCollection<l> measured)
+    private static System.ValueTuple<double, bool> EstimateMinutesPerHour(ModelInfo model, HardwareFacts hardware, bool usesGpu, System.Collections.Generic.IReadOnlyCollection<BenchmarkMeasurement> measured)
     {
         // Only finite, positive measurements taken with the same GPU or CPU path as this estimate
         // are used.
-        System.Collections.Generic.List<l> usable = (measured ?? System.Array.Empty<l>()).Where(measurement => measurement is not null && double.IsFinite(measurement.MinutesPerHour) && measurement.MinutesPerHour > 0d && measurement.UsedGpu == usesGpu).ToList();
+        System.Collections.Generic.List<BenchmarkMeasurement> usable = (measured ?? System.Array.Empty<BenchmarkMeasurement>()).Where(measurement => measurement is not null && double.IsFinite(measurement.MinutesPerHour) && measurement.MinutesPerHour > 0d && measurement.UsedGpu == usesGpu).ToList();
         // A matching measurement taken under the same battery state is preferred.
-        l exact = usable.Where(measurement => string.Equals(measurement.ModelId, model.Id, System.StringComparison.OrdinalIgnoreCase)).OrderByDescending(measurement => measurement.OnBattery == hardware.OnBattery).FirstOrDefault();
+        BenchmarkMeasurement exact = usable.Where(measurement => string.Equals(measurement.ModelId, model.Id, System.StringComparison.OrdinalIgnoreCase)).OrderByDescending(measurement => measurement.OnBattery == hardware.OnBattery).FirstOrDefault();
         if (exact is not null)
         {
             return new System.ValueTuple<double, bool>(exact.MinutesPerHour * BatteryFactor(exact.OnBattery, hardware.OnBattery, usesGpu), true);
@@ -372,7 +367,7 @@ public static class ModelFitEstimator
 
         // The nearest benchmark is the one whose cost ratio to this model has the smallest
         // absolute log, so being half as costly and twice as costly count as equally far.
-        System.ValueTuple<l, i> nearest = usable.Select(measurement => new System.ValueTuple<l, i>(measurement, J.FindById(measurement.ModelId))).Where(pair => pair.Item2 is not null && pair.Item2.Kind == model.Kind && pair.Item2.RelativeCost > 0d).OrderBy(pair => System.Math.Abs(System.Math.Log(model.RelativeCost / pair.Item2.RelativeCost))).ThenByDescending(pair => pair.Item1.OnBattery == hardware.OnBattery).FirstOrDefault();
+        System.ValueTuple<BenchmarkMeasurement, ModelInfo> nearest = usable.Select(measurement => new System.ValueTuple<BenchmarkMeasurement, ModelInfo>(measurement, ModelRegistry.FindById(measurement.ModelId))).Where(pair => pair.Item2 is not null && pair.Item2.Kind == model.Kind && pair.Item2.RelativeCost > 0d).OrderBy(pair => System.Math.Abs(System.Math.Log(model.RelativeCost / pair.Item2.RelativeCost))).ThenByDescending(pair => pair.Item1.OnBattery == hardware.OnBattery).FirstOrDefault();
         if (nearest.Item2 is not null && model.RelativeCost > 0.0)
         {
             // Scaling is linear in cost; a benchmark of 20 min/hour at cost 1 gives 40 for a model
@@ -395,7 +390,7 @@ public static class ModelFitEstimator
         return onBattery ? BatteryPenalty : 0.7692307692307692;
     }
 
-    private static double BaselineMinutesPerHour(Level kind, K hardware, bool usesGpu)
+    private static double BaselineMinutesPerHour(Level kind, HardwareFacts hardware, bool usesGpu)
     {
         bool isTextModel = kind == Level.Option1 || kind == Level.Option4;
         if (usesGpu)
