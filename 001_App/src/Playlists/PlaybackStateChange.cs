@@ -116,13 +116,13 @@ namespace Playlists
 		{
 			get
 			{
-				string text = PreviousYoutubeVideoId;
-				if (text != null)
+				string previous = PreviousYoutubeVideoId;
+				if (previous != null)
 				{
-					string text2 = YoutubeVideoId;
-					if (text2 != null)
+					string current = YoutubeVideoId;
+					if (current != null)
 					{
-						return !string.Equals(text, text2, StringComparison.Ordinal);
+						return !string.Equals(previous, current, StringComparison.Ordinal);
 					}
 				}
 				return false;

@@ -53,10 +53,10 @@ public sealed record ZoomTrack(IReadOnlyList<ZoomKeyframe> Keyframes, bool Smoot
         ZoomKeyframe left = keyframes[index];
         ZoomKeyframe right = keyframes[index + 1];
         
-        double num = right.Time - left.Time;
+        double length = right.Time - left.Time;
         // Two keyframes with the same time give a zero-length segment. Its progress is taken as 1,
         // which jumps to the right keyframe instead of dividing by zero.
-        double value = num > 0d ? Math.Clamp((time - left.Time) / num, 0d, 1d) : 1d;
+        double value = length > 0d ? Math.Clamp((time - left.Time) / length, 0d, 1d) : 1d;
         // Smoothstep eases in and out while keeping the endpoints fixed. For example, progress
         // 0.25 becomes 0.15625 and progress 0.5 stays 0.5.
         if (Smooth) value = value * value * (3d - 2d * value);
@@ -93,10 +93,10 @@ public sealed record ZoomTrack(IReadOnlyList<ZoomKeyframe> Keyframes, bool Smoot
         if (keyframes.Count == 0) return ToInvariantString(selector(new ZoomKeyframe(0d, MinZoom, 0.5d, 0.5d)));
         if (keyframes.Count == 1) return ToInvariantString(selector(keyframes[0]));
 
-        StringBuilder stringBuilder = new StringBuilder();
+        StringBuilder expression = new StringBuilder();
         // Segments are indexed 0 to Count - 1, so there are Count - 1 pieces to join.
-        LerpCoordinatesInKeyFrames(stringBuilder, keyframes, startTime, 0, keyframes.Count - 1, selector);
-        return stringBuilder.ToString();
+        LerpCoordinatesInKeyFrames(expression, keyframes, startTime, 0, keyframes.Count - 1, selector);
+        return expression.ToString();
     }
 
     private List<ZoomKeyframe> SortKeyframe() => [.. Keyframes.OrderBy(keyframe => keyframe.Time)];
@@ -123,36 +123,36 @@ public sealed record ZoomTrack(IReadOnlyList<ZoomKeyframe> Keyframes, bool Smoot
         // Splitting at the midpoint gives a balanced if-tree, so nesting depth grows as log2 of
         // the number of keyframes instead of linearly. The middle keyframe is the shared boundary
         // of both halves.
-        var num = left + (right - left) / 2;
+        var middle = left + (right - left) / 2;
         sb.Append("if(lte(t,");
         // Times are written relative to startTime because the encoder's t is measured from the
         // start of the clip.
-        sb.Append(ToInvariantString(source[num].Time - startTime));
+        sb.Append(ToInvariantString(source[middle].Time - startTime));
         sb.Append("),");
-        LerpCoordinatesInKeyFrames(sb, source, startTime, left, num, coordinate);
+        LerpCoordinatesInKeyFrames(sb, source, startTime, left, middle, coordinate);
         sb.Append(',');
-        LerpCoordinatesInKeyFrames(sb, source, startTime, num, right, coordinate);
+        LerpCoordinatesInKeyFrames(sb, source, startTime, middle, right, coordinate);
         sb.Append(')');
     }
 
     private void ConnectKeyFrame(StringBuilder sb, ZoomKeyframe left, ZoomKeyframe right, double startTime, Func<ZoomKeyframe, double> coordinate)
     {
-        double num = coordinate(left);
-        double num2 = coordinate(right) - num;
+        double from = coordinate(left);
+        double change = coordinate(right) - from;
         // An unchanged value, or a segment of zero or negative length, is written as a constant
         // with no time term.
-        if (Math.Abs(num2) < 1E-06 || right.Time - left.Time <= 0d)
+        if (Math.Abs(change) < 1E-06 || right.Time - left.Time <= 0d)
         {
-            sb.Append(ToInvariantString(Math.Abs(num2) < 1E-06 ? num : coordinate(right)));
+            sb.Append(ToInvariantString(Math.Abs(change) < 1E-06 ? from : coordinate(right)));
             return;
         }
 
         // This is progress through the segment, from 0 at the left keyframe to 1 at the right one.
         var text = FormattableString.Invariant($"clip((t-{ToInvariantString(left.Time - startTime)})/{ToInvariantString(right.Time - left.Time)},0,1)");
         sb.Append('(');
-        sb.Append(ToInvariantString(num));
+        sb.Append(ToInvariantString(from));
         sb.Append('+');
-        sb.Append(ToInvariantString(num2));
+        sb.Append(ToInvariantString(change));
         sb.Append('*');
         if (Smooth)
         {

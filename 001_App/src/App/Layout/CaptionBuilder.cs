@@ -61,18 +61,18 @@ public static class CaptionBuilder
 
         // Non-finite values fall back before clamping. The end always lands at least 0.5 s after
         // the start. Example: total 10, Start 9.8 becomes 9.5 and End becomes at least 10.
-        double start = Math.Clamp(F(c.Start, 0), 0, t - HalfUnit);
-        double end = Math.Clamp(F(c.End, start + HalfUnit), start + HalfUnit, t);
+        double start = Math.Clamp(FiniteOr(c.Start, 0), 0, t - HalfUnit);
+        double end = Math.Clamp(FiniteOr(c.End, start + HalfUnit), start + HalfUnit, t);
         Caption r = c with { };
         r = r with { Start = start, End = end };
         r = r with { Kind = Math.Clamp(c.Kind, KindText, KindImage) };
-        r = r with { X = Math.Clamp(F(c.X, 0.5), 0, 1) };
-        r = r with { Y = Math.Clamp(F(c.Y, 0.5), 0, 1) };
+        r = r with { X = Math.Clamp(FiniteOr(c.X, 0.5), 0, 1) };
+        r = r with { Y = Math.Clamp(FiniteOr(c.Y, 0.5), 0, 1) };
         // The size range is checked against the unclamped c.Kind, so an out-of-range kind gets the
         // text range 0.02 to 0.25.
         r = r with
         {
-            Size = Math.Clamp(F(c.Size, 0.05),
+            Size = Math.Clamp(FiniteOr(c.Size, 0.05),
             c.Kind == KindImage ? 0.03 : 0.02,
             c.Kind == KindImage ? 1.0 : 0.25),
         };
@@ -320,7 +320,7 @@ public static class CaptionBuilder
     /// <summary>
     /// Replaces NaN and infinities with the fallback; finite values are returned as they are.
     /// </summary>
-    private static double F(double value, double fallback)
+    private static double FiniteOr(double value, double fallback)
     {
         if (!double.IsFinite(value))
         {

@@ -135,11 +135,11 @@ public static class ChannelMap
 
 	public static int FindGroup(int code)
 	{
-		for (int num = 0; num < Groups.Count; num++)
+		for (int group = 0; group < Groups.Count; group++)
 		{
-			if (Groups[num].Contains(code))
+			if (Groups[group].Contains(code))
 			{
-				return num;
+				return group;
 			}
 		}
 		// An unknown code falls back to group 1, so a caller cannot tell a miss from a real member
@@ -172,9 +172,9 @@ public static class ChannelMap
 	/// </summary>
 	public static int Lookup(int group, int index)
 	{
-		int num = Math.Clamp(group, 0, Groups.Count - 1);
-		IReadOnlyList<int> readOnlyList = Groups[num];
-		int clampedIndex = Math.Clamp(index, 0, readOnlyList.Count - 1);
-		return readOnlyList[clampedIndex];
+		int clampedGroup = Math.Clamp(group, 0, Groups.Count - 1);
+		IReadOnlyList<int> codes = Groups[clampedGroup];
+		int clampedIndex = Math.Clamp(index, 0, codes.Count - 1);
+		return codes[clampedIndex];
 	}
 }
