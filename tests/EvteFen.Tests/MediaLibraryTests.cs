@@ -31,7 +31,7 @@ public class MediaLibraryTests
         Assert.Equal(TimeSpan.FromMinutes(12.25), ModelFitEstimator.EstimateTotalTime(null!, model, 5000, TimeSpan.FromHours(1), roomy, benchmark));
     }
 
-    [Fact] // SRT and WebVTT are written with their own time formats (parse hidden)
+    [Fact] // SRT and WebVTT are written with their own time formats and read back
     public void SubtitleConverter_WritesSrtAndWebVtt()
     {
         var srt = SubtitleConverter.ToSrt([Cue(1.5, 3, "Hello"), Cue(3661.25, 3662, "World")]);
@@ -41,6 +41,9 @@ public class MediaLibraryTests
         Assert.StartsWith("WEBVTT\n\nNOTE\nMade here\n\n", vtt);
         Assert.Contains("00:00:01.500 --> 00:00:03.000", vtt);
         Assert.Contains("\na &lt; b &amp; <i>c</i>\n", SubtitleConverter.ToWebVtt([Cue(0, 1, "a < b & <I>c</i>")], "n"));
+        // A script saved with CRLF line ends reads back its cues; both non-breaking space forms in a tagged cue stay.
+        Assert.Equal(["Hello", "World"], SubtitleConverter.Parse(srt.Replace("\n", "\r\n")).Select(s => s.Text));
+        Assert.Equal("a\u00A0b\u00A0c", SubtitleConverter.Parse("1\n00:00:00,000 --> 00:00:01,000\n<i>a&nbsp;b&#160;c</i>\n").Single().Text);
     }
 
     [Fact] // lines are batched in order and each batch stays within its limits (prompts hidden)

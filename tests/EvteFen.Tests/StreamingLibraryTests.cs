@@ -44,6 +44,8 @@ public class StreamingLibraryTests
         Assert.Equal(StreamDetectionReasonCodes.IsSegment, StreamDetector.Detect("https://cdn.example/v/seg-1.m4s", null!, 10_000_000, rules).ReasonCode);
         Assert.Equal(StreamDetectionReasonCodes.InvalidUrl, StreamDetector.Detect("not a url", "video/mp4", null, rules).ReasonCode);
         Assert.Equal(StreamDetectionReasonCodes.TooSmall, StreamDetector.Detect("https://cdn.example/a/track.flac", "audio/flac", 1000, rules).ReasonCode);
+        var audio = StreamDetector.Detect("https://cdn.example/a/track.flac", "audio/flac", 10_000_000, rules).Candidate!;
+        Assert.Equal((true, false), (audio.IsAudioOnly, audio.HasSubtitles));
         var ad = StreamDetector.Detect("https://cdn.example/ads/spot.m3u8", "application/dash+xml", null, rules);
         Assert.Equal(StreamDetectionReasonCodes.Ad, ad.ReasonCode);
         Assert.Equal("path contains keyword /ads/", ad.MatchedRule);

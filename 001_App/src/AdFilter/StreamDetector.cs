@@ -99,7 +99,7 @@ public static class StreamDetector
             isManifest ? null : contentLength,
             MediaType: mediaType,
             Lifecycle: lifecycle,
-            HasSubtitles: isAudio);
+            IsAudioOnly: isAudio);
         return new StreamDetectionResult(
             true,
             StreamDetectionReasonCodes.DetectedStream,

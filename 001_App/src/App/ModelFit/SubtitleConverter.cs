@@ -132,6 +132,7 @@ public static class SubtitleConverter
         string[] lines = script
             .Replace(TransportScriptConstants.SignatureFirstCharInvalid, string.Empty, StringComparison.Ordinal)
             .Replace(TransportScriptConstants.ByteOrderMark, TransportScriptConstants.SignatureFirstChar, StringComparison.Ordinal)
+            .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n')
             .Split('\n');
 
@@ -504,7 +505,8 @@ public static class SubtitleConverter
 
     private static string ReplaceClassTag(Match match)
     {
-        string entity = match.Groups[TransportScriptConstants.EntityGroupName].Value.ToLowerInvariant();
+        // The name stands between "&" and ";", so the numeric form reads as "#160".
+        string entity = match.Value.Trim('&', ';').ToLowerInvariant();
         // Entities other than the two non-breaking space forms are removed entirely.
         if (entity != TransportScriptConstants.NonBreakingSpaceEntity &&
             entity != TransportScriptConstants.NumericNonBreakingSpaceEntity)
@@ -512,14 +514,14 @@ public static class SubtitleConverter
             return string.Empty;
         }
 
-        // The named form has no decimal group and is rebuilt as ";nbsp;", while the numeric form
+        // The named form has no decimal group and is rebuilt as "&nbsp;", while the numeric form
         // is rebuilt as "&#160;" for the decoder.
         if (!match.Groups[TransportScriptConstants.DecimalGroupName].Success)
         {
-            return TransportScriptConstants.SemicolonCharacter + entity + TransportScriptConstants.SemicolonCharacter;
+            return "&" + entity + TransportScriptConstants.SemicolonCharacter;
         }
 
-        return TransportScriptConstants.NonBreakingSpaceEntityPrefix + entity + TransportScriptConstants.SemicolonCharacter;
+        return TransportScriptConstants.NonBreakingSpaceEntityPrefix + match.Groups[TransportScriptConstants.DecimalGroupName].Value + TransportScriptConstants.SemicolonCharacter;
     }
 
     /// <summary>
